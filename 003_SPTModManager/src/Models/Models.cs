@@ -37,6 +37,11 @@ public sealed record SptInstallationValidation(
     /// headless install can be told apart from a plain client.
     /// </summary>
     public bool HasIncompleteHeadlessFingerprint => HasAnyHeadlessIndicator && !HasCompleteHeadlessFingerprint;
+
+    /// <summary>
+    /// A clean live game: the client files are present and neither BepInEx nor SPT is.
+    /// </summary>
+    public bool IsValidRetailEft => HasGameExecutable && HasGameData && HasUnityPlayer && !HasBepInEx && !HasSptServer && !HasSptLauncher && !HasSptData;
 }
 
 /// <summary>

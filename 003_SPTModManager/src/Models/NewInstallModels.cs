@@ -10,11 +10,11 @@ namespace SPTModManager.Models;
 public sealed record NewInstallRequest(
     NewInstallSelection Selection,
     string LiveEftRoot,
-    string MainDestinationRoot,
-    string RaidSeasonDestinationRoot);
+    string? MainDestinationRoot,
+    string? RaidSeasonDestinationRoot);
 
 public sealed record NewInstallResult(
-    string MainInstallRoot,
-    string RaidSeasonInstallRoot,
+    string? MainInstallRoot,
+    string? RaidSeasonInstallRoot,
     int SourceBuild,
     int TargetBuild);
