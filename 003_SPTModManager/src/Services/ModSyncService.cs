@@ -101,7 +101,7 @@ namespace SPTModManager.Services;
                 if (simulation || !AppPaths.IsServerMode || serverTakenOffline)
                     return true;
 
-                var serverState = FikaServerRuntimeService.GetState(recordEvents: false);
+                var serverState = FikaServerRuntimeService.GetState(false);
                 // The player list is only queried while the SPT server process is running.
                 // Otherwise an empty list lets the update proceed.
                 var connectedPlayers = serverState.SptServerRunning
@@ -123,7 +123,7 @@ namespace SPTModManager.Services;
                 // false. The finally block then does no restart or restore for a stack it never
                 // stopped.
                 if (!await FikaServerRuntimeService.StopStackAsync(EmitLog,
-                    recordEvents: false, ct))
+                    false, ct))
                 {
                     RuntimeStatusService.ClearOperation(runtimeEnvironmentId);
                     return false;
@@ -138,7 +138,7 @@ namespace SPTModManager.Services;
             // whether to start the server again. It stays null in client mode, which skips all
             // server recovery.
             var originalServerState = AppPaths.IsServerMode
-                ? FikaServerRuntimeService.GetState(recordEvents: true)
+                ? FikaServerRuntimeService.GetState()
                 : null;
             // The watcher snapshot is taken before BeginManagedSync. Paths the sync itself writes
             // are therefore not counted as user edits. CompleteSync later receives this same

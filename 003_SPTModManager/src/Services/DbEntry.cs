@@ -1,0 +1,6 @@
+namespace SPTModManager.Services;
+
+public sealed partial record DbEntry(string Name, string RelativePath, bool IsFolder)
+{
+    public override string ToString() => Name;
+}
