@@ -9,10 +9,8 @@ namespace SPTModManager.Services;
 /// </summary>
 public sealed class SptUpdateService
 {
-    /// <summary>
-    /// The same feed NewInstallCoordinator installs from; settable so a test can serve its own.
-    /// </summary>
-    internal static string VersionsUrl = "https://files.modhost.example/downloads/SPTVersions/versions.json";
+    /// <summary>The same feed NewInstallCoordinator installs from.</summary>
+    private const string VersionsUrl = "https://files.modhost.example/downloads/SPTVersions/versions.json";
     private readonly NetworkService _network = new(false);
     private readonly SettingsService _settings;
 
