@@ -36,7 +36,7 @@ public sealed partial class MainWindow
             {
                 // A failed or abandoned creation shows the choice again instead of returning
                 // false, so first start cannot fall through without an installation.
-                if (await CreateNewInstallationAsync())
+                if (await RunNewInstallationAsync())
                 {
                     return true;
                 }
@@ -47,7 +47,7 @@ public sealed partial class MainWindow
             {
                 // Unlike creation, the existing-installation path returns its result directly and
                 // never re-prompts.
-                return await ConfigureExistingFirstInstallationAsync();
+                return await SetupRequiredEnvironmentSelectionAsync();
             }
 
             // Closing the dialog or pressing Escape lands here too, since any result other than
@@ -78,31 +78,17 @@ public sealed partial class MainWindow
         ContentDialogResult result = await dialog.ShowAsync();
         if (result == ContentDialogResult.Primary)
         {
-            // Every kind other than Vanilla maps to the Fika selection.
-            NewInstallSelection selection = kind == EvrivoEnvironmentKind.Vanilla
-                ? NewInstallSelection.Vanilla
-                : NewInstallSelection.Fika;
-            return await CreateNewInstallationAsync(selection);
+            // Every kind other than RaidSeason maps to the SPT FIKA selection.
+            NewInstallSelection selection = kind == EvrivoEnvironmentKind.RaidSeason
+                ? NewInstallSelection.RaidSeason
+                : NewInstallSelection.SptFika;
+            return await RunNewInstallationAsync(selection);
         }
         if (result == ContentDialogResult.Secondary)
         {
-            return await ConfigureEnvironmentAsync(kind, title, existingMessage);
+            return await ConfigureEnvironmentSelectionAsync(kind, false, title, existingMessage, false);
         }
         // Cancel or dismissing the dialog leaves the environment unconfigured.
         return false;
-    }
-
-    private async Task<bool> ConfirmAsync(string title, string content)
-    {
-        ContentDialog dialog = new()
-        {
-            XamlRoot = Root.XamlRoot,
-            Title = title,
-            Content = content,
-            PrimaryButtonText = "Yes",
-            CloseButtonText = "No"
-        };
-        // Dismissing the dialog counts as No.
-        return await dialog.ShowAsync() == ContentDialogResult.Primary;
     }
 }

@@ -123,7 +123,7 @@ namespace SPTModManager
             {
                 // If the user cancels first-time setup, nothing is saved and client mode is not
                 // set.
-                if (!await ConfigureFirstInstallationAsync()) return;
+                if (!await EnsureInstallSetupAsync()) return;
                 // Read again because first-time setup may have configured either kind.
                 mainConfigured = _environments.IsConfigured(EvrivoEnvironmentKind.Main);
                 raidConfigured = _environments.IsConfigured(EvrivoEnvironmentKind.RaidSeason);
@@ -159,7 +159,7 @@ namespace SPTModManager
             // above, so its folder is requested here.
             if (mainConfigured && _settings.Settings.RaidSeasonEnabled == true && !raidConfigured)
             {
-                await ConfigureMissingClientEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason,
+                await EnsureEnvironmentSetupAsync(EvrivoEnvironmentKind.RaidSeason,
                     "Add Raid Season",
                     "Select the root folder of the separate SPT installation that will be used for Raid Season. It must not be the same folder as SPT FIKA.");
                 raidConfigured = _environments.IsConfigured(EvrivoEnvironmentKind.RaidSeason);

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
     {
         if (!_environments.AnyConfigured)
         {
-            bool configured = await ConfigureFirstInstallationAsync();
+            bool configured = await EnsureInstallSetupAsync();
             // A cancelled first setup, or a manager that is not in server mode, stops here so
             // nothing below runs and ManagerMode is not written.
             if (!configured || !IsServerManager)
@@ -92,11 +92,11 @@ public sealed partial class MainWindow : Window
 
             if (installationChoice == ContentDialogResult.Primary)
             {
-                bool added = await ConfigureEnvironmentAsync(
-                    additionalKind,
+                bool added = await ConfigureEnvironmentSelectionAsync(
+                    additionalKind, true,
                     additionalKind == EvrivoEnvironmentKind.Main ? "Add SPT FIKA Server" : "Add Raid Season Server",
                     $"Select the root folder of the separate {EnvironmentService.DisplayName(additionalKind)} Fika server installation.",
-                    canInstallMissingComponents: true);
+                    false);
                 // Only a successful Raid Season add turns the flag on. A failed add leaves the
                 // value set above unchanged.
                 if (added && additionalKind == EvrivoEnvironmentKind.RaidSeason)

@@ -55,12 +55,6 @@ public sealed partial class MainWindow
         await ShowInfoAsync("Fika Server Identification", "Saved server identification was cleared. This remains a Fika server environment, but server updates are blocked until the headless profile is verified again.");
     }
 
-    private async Task ShowInfoAsync(string title, string content)
-    {
-        var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = content, CloseButtonText = "OK" };
-        await dialog.ShowAsync();
-    }
-
     private async Task ShowSptInitializationRequiredAsync(string message, IReadOnlyList<(EvrivoEnvironmentKind Kind, string Path)> targets)
     {
         var dialog = new ContentDialog

@@ -20,7 +20,6 @@ using Windows.Foundation;
 using Windows.Graphics;
 using Windows.Security.Credentials.UI;
 using WinRT.Interop;
-using static SPTModManager.Services.ManagerBinProtection;
 
 namespace SPTModManager;
 
@@ -382,11 +381,11 @@ public sealed partial class MainWindow : Window
         // A client with no main install goes through the add flow. Every other case reconfigures,
         // passing whether this is a server manager.
         bool configured = !IsServerManager && !_environments.IsConfigured(EvrivoEnvironmentKind.Main)
-            ? await ConfigureMissingClientEnvironmentAsync(EvrivoEnvironmentKind.Main, "Add SPT FIKA", "Select the root folder for the SPT FIKA installation.")
-            : await ConfigureEnvironmentAsync(EvrivoEnvironmentKind.Main,
+            ? await EnsureEnvironmentSetupAsync(EvrivoEnvironmentKind.Main, "Add SPT FIKA", "Select the root folder for the SPT FIKA installation.")
+            : await ConfigureEnvironmentSelectionAsync(EvrivoEnvironmentKind.Main, IsServerManager,
                 IsServerManager ? "Configure SPT FIKA Server" : "Configure SPT FIKA",
                 IsServerManager ? "Select the root folder for the SPT FIKA server installation." : "Select the root folder for the SPT FIKA installation.",
-                IsServerManager);
+                false);
         if (configured)
         {
             if (IsServerManager)
@@ -394,8 +393,8 @@ public sealed partial class MainWindow : Window
                 _settings.Settings.ServerAdditionalEnvironmentPrompted = true;
             }
 
-            // Textures are not refreshed on this activation.
-            await ActivateEnvironmentAsync(EvrivoEnvironmentKind.Main, refreshTextures: false);
+            // No confirmation is shown on this activation.
+            await ActivateEnvironmentAsync(EvrivoEnvironmentKind.Main, false);
         }
     }
 
@@ -421,11 +420,11 @@ public sealed partial class MainWindow : Window
         }
 
         bool configured = !IsServerManager && !_environments.IsConfigured(EvrivoEnvironmentKind.RaidSeason)
-            ? await ConfigureMissingClientEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason, "Add Raid Season", "Select the root folder for the separate Raid Season SPT installation.")
-            : await ConfigureEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason,
+            ? await EnsureEnvironmentSetupAsync(EvrivoEnvironmentKind.RaidSeason, "Add Raid Season", "Select the root folder for the separate Raid Season SPT installation.")
+            : await ConfigureEnvironmentSelectionAsync(EvrivoEnvironmentKind.RaidSeason, IsServerManager,
                 IsServerManager ? "Configure Raid Season Server" : "Configure Raid Season",
                 IsServerManager ? "Select the root folder for the Raid Season Fika server installation." : "Select the root folder for the separate Raid Season SPT installation.",
-                IsServerManager);
+                false);
         if (configured)
         {
             _settings.Settings.RaidSeasonEnabled = true;
@@ -434,7 +433,7 @@ public sealed partial class MainWindow : Window
                 _settings.Settings.ServerAdditionalEnvironmentPrompted = true;
             }
             _settings.Save();
-            await ActivateEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason, refreshTextures: false);
+            await ActivateEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason, false);
         }
         else
         {
@@ -444,51 +443,7 @@ public sealed partial class MainWindow : Window
 
     private async void CopySptFikaSettingsButton_Click(object sender, RoutedEventArgs e)
     {
-        await PromptCopySptFikaSettingsToRaidSeasonAsync(fromRaidSeasonSetup: false);
-    }
-
-    private async Task PromptCopySptFikaSettingsToRaidSeasonAsync(bool fromRaidSeasonSetup)
-    {
-        // From the Raid Season setup flow, the check that both installs are configured is skipped.
-        if (!fromRaidSeasonSetup && (!_environments.IsConfigured(EvrivoEnvironmentKind.Main) || !_environments.IsConfigured(EvrivoEnvironmentKind.RaidSeason)))
-        {
-            await ShowInfoAsync("Copy Settings", "Configure both SPT FIKA and Raid Season before copying SPT FIKA settings to Raid Season.");
-            return;
-        }
-
-        // The differences are computed before the confirmation, and exactly these values are
-        // recorded on accept.
-        List<string> differences = SptFikaRuntimeConfigSync.CompareCopyTargets(_environments.GetSptFikaEnvironment());
-        string sharedSummary = BuildSharedSettingsSummary(preview: false, fromRaidSeasonSetup);
-        List<string> sections = [];
-        if (differences.Count > 0)
-        {
-            sections.Add("Different SPT FIKA settings that Raid Season does not have:\n" + string.Join("\n", differences.Select(value => "  " + value)));
-        }
-        if (!string.IsNullOrWhiteSpace(sharedSummary))
-        {
-            sections.Add("Shared settings that will use the SPT FIKA version:\n" + sharedSummary);
-        }
-        sections.Add("Raid Season settings and Sain_KIS settings will not be copied. If gameplay settings change and the server restarts, Raid Season profiles may be wiped again.");
-
-        bool accept = await ConfirmAsync(
-            "Copy SPT FIKA Settings to Raid Season?",
-            string.Join("\n\n", sections),
-            primaryText: "Copy Settings");
-        if (!accept)
-        {
-            return;
-        }
-
-        // Accepting adds each differing value to RaidSeasonCopiedFikaIgnoredSettings and saves
-        // once.
-        foreach (string value in differences)
-        {
-            _settings.Settings.RaidSeasonCopiedFikaIgnoredSettings.Add(value);
-        }
-        _settings.Save();
-        UpdateEnvironmentUi();
-        AppendLog("Copied SPT FIKA settings to Raid Season. Raid Season settings remain separate from SPT FIKA.");
+        await CopyGameSettingsToRaidSeasonAsync(fromRaidSeasonSetup: false);
     }
 
     private async void DisableMainServerButton_Click(object sender, RoutedEventArgs e)
@@ -520,7 +475,7 @@ public sealed partial class MainWindow : Window
             // managed, so the active kind never points at an unmanaged install.
             if (_environments.ActiveKind == EvrivoEnvironmentKind.Main)
             {
-                await ActivateEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason, refreshTextures: false);
+                await ActivateEnvironmentAsync(EvrivoEnvironmentKind.RaidSeason, false);
             }
 
             if (!_environments.StopManagingServerEnvironment(EvrivoEnvironmentKind.Main, out string failure))
@@ -564,7 +519,7 @@ public sealed partial class MainWindow : Window
             // This mirrors the SPT FIKA branch: switch away first, then stop managing.
             if (_environments.ActiveKind == EvrivoEnvironmentKind.RaidSeason)
             {
-                await ActivateEnvironmentAsync(EvrivoEnvironmentKind.Main, refreshTextures: false);
+                await ActivateEnvironmentAsync(EvrivoEnvironmentKind.Main, false);
             }
 
             if (!_environments.StopManagingServerEnvironment(EvrivoEnvironmentKind.RaidSeason, out string failure))
@@ -602,164 +557,14 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task DisconnectClientEnvironmentAsync(EvrivoEnvironmentKind kind)
-    {
-        bool clientRaidSeason = kind == EvrivoEnvironmentKind.RaidSeason;
-        string primaryAction = clientRaidSeason ? "Disable Raid Season" : "Remove from EVRIVO";
-        bool disconnect = await ConfirmAsync(
-            clientRaidSeason ? "Remove Raid Season from EVRIVO?" : "Remove SPT FIKA from EVRIVO?",
-            clientRaidSeason
-                ? "This is a reversible safety action that only stops EVRIVO from managing Raid Season in this client. It does not uninstall Raid Season, delete mods, or delete profiles. To manage a different Raid Season installation, use Remove from EVRIVO, then select a different folder."
-                : "This is a reversible safety action that only stops EVRIVO from managing SPT FIKA in this client. It does not uninstall SPT, delete mods, or delete profiles. To manage a different SPT FIKA installation, use Remove from EVRIVO, then select a different folder.",
-            primaryAction);
-
-        if (!disconnect)
-        {
-            return;
-        }
-
-        _environments.DisconnectClientEnvironment(kind);
-        // The extra note is added only when Raid Season was removed and a single client
-        // environment remains.
-        string sameGameFolder = clientRaidSeason && _environments.HasOnlyOneClientEnvironment
-            ? " No other managed environment remains, so the active EVRIVO footprint is safe to delete completely."
-            : string.Empty;
-        AppendLog((clientRaidSeason
-            ? "Raid Season management removed from this EVRIVO. No Raid Season files were changed."
-            : "SPT FIKA Client management removed from this EVRIVO. No SPT FIKA Client files were changed.") + sameGameFolder);
-        UpdateEnvironmentUi();
-    }
-
-    private async Task EnsureFikaRoleVerifiedAsync()
-    {
-        if (!IsServerManager)
-        {
-            return;
-        }
-
-        if (!_environments.IsConfigured(EvrivoEnvironmentKind.Main))
-        {
-            AppendLog("FIKA server role is managed by EVRIVO; this install does not expose a main-environment FIKA server role selector.");
-            return;
-        }
-
-        bool confirmed;
-        try
-        {
-            // The operation policy can refuse, for example when another server operation owns the
-            // runtime. The refusal message is logged without stopping anything.
-            ServerOperationPolicyResult operation = await ServerOperationPolicy.PrepareRoleVerificationAsync(_environments);
-            if (!operation.Proceed)
-            {
-                UpdateServerRuntimeUi();
-                AppendLog(operation.Message);
-                return;
-            }
-
-            // default is passed as the cancellation token, so this wait cannot be cancelled from
-            // here.
-            confirmed = await FikaRoleService.ConfirmServerRuntimeStoppedAsync(default);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            AppendLog("Could not verify SPT FIKA role: " + ToSafeLogLine(exception.Message));
-            return;
-        }
-
-        if (!confirmed)
-        {
-            AppendLog("SPT FIKA role verification was canceled before FIKA data and tools were stopped.");
-            return;
-        }
-
-        // The watcher is paused before anything stops. Every later path must restore it: the
-        // port-reachable exit below does so directly, and the success path does so through
-        // ApplyCurrentFikaRoleAsync.
-        PrepareWatcherForRoleChange();
-        SetServerRuntimeBusy(true);
-        _discordPresence.SetBusy();
-        if (_serverProcess is not null)
-        {
-            AppendLog("Stopping SPT FIKA server and Discord Rich Presence before verifying role...");
-            await _serverRuntime.StopRuntimeAsync(_serverProcess);
-            // The process reference is cleared, so later checks treat the server as not running.
-            _serverProcess = null;
-            _discordPresence.SetSptServerRunning(false);
-        }
-        else if (await _serverRuntime.CheckPortAsync())
-        {
-            AppendLog("The server port is still reachable. Stop the independently managed SPT FIKA server before running role verification.");
-            SetServerRuntimeBusy(false);
-            RestoreWatcherForCurrentRole();
-            UpdateServerRuntimeUi();
-            return;
-        }
-
-        List<(string FolderName, int? Pid, int? Port, string? Message)> stopped = _serverRuntime.StopKnownFikaToolsByFolder();
-        if (stopped.Count > 0)
-        {
-            // There is a short pause after stopping the tools, before role detection runs.
-            await Task.Delay(400);
-            AppendLog("Stopped related FIKA tool/backend processes folder-by-folder before verification.");
-        }
-
-        // The busy flag is cleared before role detection and the role reapplication that follows.
-        SetServerRuntimeBusy(false);
-        FikaRoleDetectionResult result = await FikaRoleService.RefreshRoleAsync(default);
-        AppendLog(result.Message);
-        await ApplyCurrentFikaRoleAsync();
-    }
-
     private async void VerifyFikaServer_Click(object sender, RoutedEventArgs e)
     {
-        await EnsureFikaRoleVerifiedAsync();
+        await ConfigureFikaServerRoleAsync();
     }
 
-    private async void ResetFikaIdentification_Click(object sender, RoutedEventArgs e)
+    private void ResetFikaIdentification_Click(object sender, RoutedEventArgs e)
     {
-        if (_modSync.IsBusy || _sptUpdate.IsBusy || _serverRuntimeBusy)
-        {
-            await ShowInfoAsync("Re-identify FIKA role", ServerOperationPolicy.FormatConflict(ServerOperationOwner.RoleVerification));
-            return;
-        }
-
-        bool confirmed = await ConfirmAsync(
-            "Re-identify FIKA role?",
-            "EVRIVO will verify the Fika.jsonc setup/SPT FIKA role first and then evaluate Raid Season. EVRIVO-owned verification/response/tooling artifacts are skipped. Server mode also stops before verification and restarts the tools afterward. No profile or mod files are deleted.");
-        if (!confirmed)
-        {
-            return;
-        }
-
-        FikaRoleResetResult result = FikaRoleService.ResetVerification();
-        if (IsServerManager)
-        {
-            AppendLog(result.Message);
-            await EnsureFikaRoleVerifiedAsync();
-            return;
-        }
-
-        bool verified = false;
-        // true means SPT FIKA, false means Raid Season, and null means SAIN is not managed, so
-        // role detection runs instead.
-        bool? rebuildMode = _sain.ResolveManagedRebuildMode();
-        if (rebuildMode.HasValue)
-        {
-            AppendLog($"SAIN is managed as {(rebuildMode.Value ? "SPT FIKA" : "Raid Season")}; re-identification verified the intended runtime configs without a role reset.");
-            verified = true;
-        }
-        else
-        {
-            FikaRoleDetectionResult verification = await FikaRoleService.RefreshRoleAsync(default);
-            AppendLog(result.Message);
-            AppendLog(verification.Message);
-            // Only a detected FIKA state counts as verified and triggers the texture refresh.
-            verified = verification.State != FikaState.NotDetected;
-        }
-        if (verified)
-        {
-            await RefreshAllTexturesAsync();
-        }
+        OnFikaHeadlessRolePrimaryClick(sender, e);
     }
 
     private void PrepareWatcherForRoleChange()
@@ -847,7 +652,7 @@ public sealed partial class MainWindow : Window
         if (_settings.Settings.AutoCheckOnLaunch)
         {
             // The update check is not awaited, so startup continues without waiting for it.
-            _ = CheckForUpdatesAsync(showCurrentMessage: false);
+            _ = CheckForUpdatesAsync(false);
         }
 
         if (_settings.Settings.AutoStartModUpdate)
@@ -857,7 +662,7 @@ public sealed partial class MainWindow : Window
             _ = Task.Run(async () =>
             {
                 await Task.Delay(650);
-                DispatcherQueue.TryEnqueue(() => StartModSync());
+                DispatcherQueue.TryEnqueue(() => StartModSync(false));
             });
         }
     }

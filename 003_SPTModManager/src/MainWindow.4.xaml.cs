@@ -1,6 +1,7 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
+using SPTModManager.Models;
 using SPTModManager.Services;
 using System.Collections.Generic;
 using System;
@@ -533,7 +534,7 @@ namespace SPTModManager
         {
             try
             {
-                var scrollViewer = FindVisualDescendant<ScrollViewer>(ActivityLogBox);
+                var scrollViewer = FindScrollViewer(ActivityLogBox);
                 scrollViewer?.ChangeView(null, scrollViewer.ScrollableHeight, null, true);
             }
             catch
@@ -631,7 +632,7 @@ namespace SPTModManager
                 if (!await EnsureFikaCoreForEnvironmentAsync(_environments.ActiveKind, true))
                     return;
 
-                if (!await EnsureAllConfiguredProfileBridgesAsync(interactive: true))
+                if (!await EnsureAllConfiguredProfileBridgesAsync(true))
                     return;
             }
 

@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowWhatsNewAsync(bool acknowledge)
     {
-        var formattedReleaseNotes = FormatReleaseNotesForDisplay(SelfUpdateService.CurrentReleaseNotes);
+        var formattedReleaseNotes = FormatReleaseNotesForDisplay(SelfUpdateService.ReadCurrentReleaseNotes());
         var textBlock = new TextBlock
         {
             Text = formattedReleaseNotes,

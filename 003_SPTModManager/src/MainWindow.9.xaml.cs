@@ -10,32 +10,6 @@ namespace SPTModManager;
 public sealed partial class MainWindow
 {
     /// <summary>
-    /// Loops until one of the two roles is chosen; closing the dialog any other way shows it again,
-    /// so the caller always receives Main or RaidSeason.
-    /// </summary>
-    private async Task<EvrivoEnvironmentKind> AskServerEnvironmentKindAsync(string installPath)
-    {
-        while (true)
-        {
-            ContentDialog dialog = new()
-            {
-                XamlRoot = Root.XamlRoot,
-                Title = "Which Fika Server Is This?",
-                Content = "Fika.Headless.dll was detected in:\n" + installPath + "\n\nChoose the role of this SPT installation. SPT FIKA and Raid Season use different mod databases and cannot share the same SPT folder.",
-                PrimaryButtonText = "SPT FIKA Server",
-                SecondaryButtonText = "Raid Season Server",
-                DefaultButton = ContentDialogButton.Primary
-            };
-
-            ContentDialogResult result = await dialog.ShowAsync();
-            if (result == ContentDialogResult.Primary)
-                return EvrivoEnvironmentKind.Main;
-            if (result == ContentDialogResult.Secondary)
-                return EvrivoEnvironmentKind.RaidSeason;
-        }
-    }
-
-    /// <summary>
     /// Shows the choose-folder dialog until a folder passes validation and is configured, or the
     /// user cancels. Returns true only after the environment was stored.
     /// </summary>
@@ -99,7 +73,7 @@ public sealed partial class MainWindow
                 return false;
             }
 
-            string? folder = await PickSptFolderAsync();
+            string? folder = await PickFolderAsync();
             if (string.IsNullOrWhiteSpace(folder))
             {
                 if (requiredSelection)
@@ -153,7 +127,7 @@ public sealed partial class MainWindow
                 _settings.Settings.ManagerMode = "server";
                 // Activation runs on a worker thread so the dialog loop stays responsive; the
                 // current player is not normalized because a headless server has none to adjust.
-                await Task.Run(() => _environments.Activate(kind, normalizeCurrentPlayer: false));
+                await Task.Run(() => _environments.Activate(kind, false));
             }
             UpdateEnvironmentUi();
             AppendLog("Environment configured: " + EnvironmentService.DisplayName(kind) + " → " + folder);
@@ -161,10 +135,10 @@ public sealed partial class MainWindow
             // client mode; server setups skip them.
             if (!requireHeadless && IsClientManager)
             {
-                await EnsureFikaCoreForEnvironmentAsync(kind);
-                await EnsureProfileBridgeForEnvironmentAsync(kind);
+                await EnsureFikaCoreForEnvironmentAsync(kind, true);
+                await EnsureProfileBridgeForEnvironmentAsync(kind, true);
                 if (kind == EvrivoEnvironmentKind.RaidSeason)
-                    await PromptCopySptFikaSettingsToRaidSeasonAsync();
+                    await CopyGameSettingsToRaidSeasonAsync(true);
             }
             return true;
         }
@@ -196,7 +170,7 @@ public sealed partial class MainWindow
             if (choice != ContentDialogResult.Primary)
                 continue;
 
-            string? folder = await PickSptFolderAsync();
+            string? folder = await PickFolderAsync();
             if (string.IsNullOrWhiteSpace(folder))
                 continue;
             SptInstallationValidation validation = SptInstallationValidator.Validate(folder);
@@ -235,12 +209,12 @@ public sealed partial class MainWindow
                 _settings.Settings.ActiveEnvironment = EnvironmentService.Id(serverKind);
                 // Settings are saved only after identity configuration and activation both
                 // succeed, so a failed setup leaves nothing persisted.
-                _environments.Activate(serverKind, normalizeCurrentPlayer: false);
+                _environments.Activate(serverKind, false);
                 _settings.Save();
                 return true;
             }
 
-            EvrivoEnvironmentKind kind = await AskClientEnvironmentKindAsync(validation.RootPath!);
+            EvrivoEnvironmentKind kind = await PromptForInitialEnvironmentAsync(validation.RootPath!);
             if (!_environments.TryConfigureExplicitClientIdentity(kind, validation.RootPath!, out string error))
             {
                 await ShowErrorAsync("SPT Client Setup", error);
@@ -251,11 +225,11 @@ public sealed partial class MainWindow
             _settings.Settings.ActiveEnvironment = EnvironmentService.Id(kind);
             if (kind == EvrivoEnvironmentKind.RaidSeason)
                 _settings.Settings.RaidSeasonEnabled = true;
-            _environments.Activate(kind, normalizeCurrentPlayer: false);
+            _environments.Activate(kind, false);
             _settings.Save();
             // Fika core is ensured after saving, so the chosen environment stays stored even if
             // this step does not complete.
-            await EnsureFikaCoreForEnvironmentAsync(kind);
+            await EnsureFikaCoreForEnvironmentAsync(kind, true);
             return true;
         }
     }

@@ -31,7 +31,7 @@ public sealed partial class MainWindow
             return false;
         }
 
-        var selection = forcedSelection ?? await PromptNewInstallSelectionAsync();
+        var selection = forcedSelection ?? await ShowNewInstallSelectionDialogAsync();
         if (selection is not { } selected)
             return false;
 
@@ -83,14 +83,14 @@ public sealed partial class MainWindow
         }
 
         string? mainFolder = null, raidFolder = null;
-        if (selected is NewInstallSelection.Main or NewInstallSelection.Both)
+        if (selected is NewInstallSelection.SptFika or NewInstallSelection.Both)
         {
-            mainFolder = await PickSptFolderAsync("Use this folder for SPT FIKA");
+            mainFolder = await PickFolderAsync("Use this folder for SPT FIKA");
             if (string.IsNullOrWhiteSpace(mainFolder)) return false;
         }
         if (selected is NewInstallSelection.RaidSeason or NewInstallSelection.Both)
         {
-            raidFolder = await PickSptFolderAsync("Use this folder for Raid Season");
+            raidFolder = await PickFolderAsync("Use this folder for Raid Season");
             if (string.IsNullOrWhiteSpace(raidFolder)) return false;
         }
 
@@ -110,7 +110,9 @@ public sealed partial class MainWindow
         // reused after this window has closed.
         progressWindow.Closed += (_, _) =>
         {
-            if (progressWindow.IsCompleted || progressWindow.IsCanceled)
+            if (bootstrapPromptMessage is not null)
+                _ = ShowSptInitializationRequiredAsync(bootstrapPromptMessage, bootstrapPromptTargets!);
+            if (progressWindow.IsFinished)
                 bootstrapPromptMessage = null;
         };
         progressWindow.SetPlan(eftRoot, eftBuild, catalog.TargetBuild, mainFolder, raidFolder);
@@ -189,7 +191,7 @@ public sealed partial class MainWindow
             // Activation and the binding check must both pass before success is reported. A
             // failure in either throws, so the newly registered environments are disconnected
             // again.
-            if (!await ActivateEnvironmentAsync(activeKind, updateUi: false, scanMods: false, syncWebCreds: true))
+            if (!await ActivateEnvironmentAsync(activeKind, false, false, true))
                 throw new InvalidOperationException($"Could not activate the newly created {EnvironmentService.DisplayName(activeKind)} environment.");
             if (!RuntimeEnvironmentBindingMatches(activeKind))
                 throw new InvalidOperationException($"EVRIVO did not bind the newly created {EnvironmentService.DisplayName(activeKind)} installation to its correct install root and mod database.");

@@ -351,7 +351,7 @@ namespace SPTModManager
             nameText.Text = name; metaText.Text = meta; moneyText.Text = money; nameText.Visibility = Visibility.Visible; metaText.Visibility = Visibility.Visible; moneyText.Visibility = Visibility.Visible; overlay.Visibility = Visibility.Visible; description.Visibility = Visibility.Collapsed;
             // The portrait loads asynchronously without being awaited. The text fields are already
             // set when it finishes.
-            _ = ApplyProfilePortraitAsync(kind, result.PortraitPath);
+            _ = LoadPortraitAsync(result.PortraitPath, kind);
         }
         private void ResetAllProfileCardUi(){ ResetProfileCardUi(EvrivoEnvironmentKind.Main); ResetProfileCardUi(EvrivoEnvironmentKind.RaidSeason); }
         /// <summary>

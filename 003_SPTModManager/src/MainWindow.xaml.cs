@@ -80,7 +80,7 @@ public sealed partial class MainWindow : Window
     private bool _whatsNewShown;
     private bool _mainSizeAdjusting;
     private bool _loadingSettingsUi;
-    private WorkspaceKind _activeWorkspace = WorkspaceKind.SptFika;
+    private WorkspaceKind _activeWorkspace = WorkspaceKind.Spt;
     private bool _settingsHostedInServerColumn;
     private bool _serverRuntimeBusy;
     private bool _newInstallInProgress;
