@@ -676,4 +676,9 @@ public sealed partial class MainWindow : Window
         // already current.
         await CheckForUpdatesAsync(true);
     }
+
+    private static string UpdateChannelDescriptionFor(string channel) =>
+        SelfUpdateService.NormalizeChannel(channel) == "Beta"
+            ? "Beta: offers the newest build, beta or stable. Beta builds are less tested."
+            : "Stable: offers stable releases only.";
 }

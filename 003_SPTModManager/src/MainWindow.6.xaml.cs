@@ -595,4 +595,30 @@ public sealed partial class MainWindow : Window
 
         await ShowDialogAsync(dialog);
     }
+
+    /// <summary>
+    /// Dialogs open in the window's popup layer, which does not take the theme set on Root, so the
+    /// dialog gets that theme here, without a border.
+    /// </summary>
+    private void ApplyDialogFramelessTheme(ContentDialog dialog)
+    {
+        dialog.RequestedTheme = Root.RequestedTheme;
+        dialog.BorderThickness = new Thickness(0);
+    }
+
+    private readonly SemaphoreSlim _dialogGate = new(1, 1);
+
+    /// <summary>Only one ContentDialog may be open at a time, so these dialogs wait their turn.</summary>
+    private async Task ShowDialogAsync(ContentDialog dialog)
+    {
+        await _dialogGate.WaitAsync();
+        try
+        {
+            await dialog.ShowAsync();
+        }
+        finally
+        {
+            _dialogGate.Release();
+        }
+    }
 }

@@ -1,5 +1,7 @@
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using SPTModManager.Services;
 using System;
@@ -18,6 +20,154 @@ public sealed partial class MainWindow
         string Body,
         WorkspaceKind? Workspace = null,
         bool DatabasePage = false);
+
+    /// <summary>
+    /// Dims the window and walks through the main controls, one highlighted target and card at a
+    /// time; Escape or Close ends the tour and the arrow keys step through it. The workspace, server
+    /// page and settings scroll position in use when it started are put back when it ends.
+    /// </summary>
+    private void Help_Click(object sender, RoutedEventArgs e)
+    {
+        if (_helpOverlay is not null)
+            return;
+        _helpOriginalWorkspace = _activeWorkspace;
+        _helpOriginalDatabasePage = DbPage.Visibility == Visibility.Visible;
+        _helpOriginalSettingsScrollOffset = SettingsScrollViewer.VerticalOffset;
+        _helpSteps = new List<HelpTourStep>
+        {
+            new(MainEnvironmentCardContainer, "SPT FIKA", "Your SPT FIKA installation. Click its card to make it the active environment."),
+            new(RaidSeasonEnvironmentCardContainer, "Raid Season", "The separate Raid Season installation, with its own mods and settings. Click its card to switch to it."),
+            new(StartModUpdateButton, "Mod Update", "Brings the active environment's mods in line with its mod database.", WorkspaceKind.Mods),
+            new(VerifyButton, "Verify", "Checks every managed mod file and repairs the ones that differ.", WorkspaceKind.Mods),
+            new(ActivityLogBox, "Activity", "Everything EVRIVO does is logged here.", WorkspaceKind.Mods),
+            new(SptUpdateButton, "SPT", "Shows the installed and latest SPT versions, and updates or rolls back SPT.", WorkspaceKind.Spt),
+            new(SettingsCard, "Settings", "Installation folders, update channel, startup and tray behaviour.", WorkspaceKind.Settings),
+            new(DbTree, "Mod Database", "Browse the mod database and choose which paths are included, excluded or protected.", null, true),
+            new(CheckUpdatesButton, "Manager Updates", "Checks for a new version of this manager on the selected update channel.")
+        };
+        _helpSteps.RemoveAll(step => step.DatabasePage && ServerTabs.Visibility != Visibility.Visible);
+        _helpStepIndex = 0;
+        _helpLastBroughtIntoViewIndex = -1;
+        _helpCanvas = new Canvas();
+        _helpOverlay = new Grid { Background = HelpBrush(120, 0, 0, 0), Children = { _helpCanvas } };
+        Grid.SetRowSpan(_helpOverlay, Math.Max(1, Root.RowDefinitions.Count));
+        Grid.SetColumnSpan(_helpOverlay, Math.Max(1, Root.ColumnDefinitions.Count));
+        Canvas.SetZIndex(_helpOverlay, 1000);
+        _helpOverlay.SizeChanged += (_, _) => DrawHelpStep();
+        _helpKeyHandler = (_, args) =>
+        {
+            if (args.Key == Windows.System.VirtualKey.Escape) EndHelpTour();
+            else if (args.Key == Windows.System.VirtualKey.Right) MoveHelpStep(1);
+            else if (args.Key == Windows.System.VirtualKey.Left) MoveHelpStep(-1);
+            else return;
+            args.Handled = true;
+        };
+        Root.AddHandler(UIElement.KeyDownEvent, _helpKeyHandler, true);
+        Root.Children.Add(_helpOverlay);
+        MoveHelpStep(0);
+    }
+
+    private void MoveHelpStep(int delta)
+    {
+        int next = _helpStepIndex + delta;
+        if (next >= _helpSteps.Count)
+        {
+            EndHelpTour();
+            return;
+        }
+        if (next < 0 || _helpOverlay is null)
+            return;
+        _helpStepIndex = next;
+        var step = _helpSteps[next];
+        if (step.Workspace is { } workspace)
+            ShowWorkspace(workspace);
+        SetServerPage(step.DatabasePage);
+        // Drawn after the layout pass that the changes above start.
+        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, DrawHelpStep);
+    }
+
+    private void DrawHelpStep()
+    {
+        if (_helpOverlay is null || _helpCanvas is null)
+            return;
+        var step = _helpSteps[_helpStepIndex];
+        // A step scrolls its target into view once; its bounds are read on a later pass, after the scroll.
+        if (_helpLastBroughtIntoViewIndex != _helpStepIndex)
+        {
+            _helpLastBroughtIntoViewIndex = _helpStepIndex;
+            step.Target.StartBringIntoView(new BringIntoViewOptions { AnimationDesired = false });
+            DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, DrawHelpStep);
+            return;
+        }
+
+        var back = new Button { Content = "Back", IsEnabled = _helpStepIndex > 0 };
+        var next = new Button { Content = _helpStepIndex == _helpSteps.Count - 1 ? "Finish" : "Next" };
+        var close = new Button { Content = "Close" };
+        back.Click += (_, _) => MoveHelpStep(-1);
+        next.Click += (_, _) => MoveHelpStep(1);
+        close.Click += (_, _) => EndHelpTour();
+        var card = new Border
+        {
+            Width = 360,
+            Padding = new Thickness(16),
+            CornerRadius = new CornerRadius(8),
+            BorderThickness = new Thickness(1),
+            BorderBrush = HelpBrush(255, 98, 176, 255),
+            Background = (Brush)Application.Current.Resources["Popup"],
+            Child = new StackPanel
+            {
+                Spacing = 8,
+                Children =
+                {
+                    new TextBlock { Text = $"{_helpStepIndex + 1} / {_helpSteps.Count}", Opacity = 0.7 },
+                    new TextBlock { Text = step.Title, FontSize = 18, FontWeight = Microsoft.UI.Text.FontWeights.SemiBold },
+                    new TextBlock { Text = step.Body, TextWrapping = TextWrapping.Wrap },
+                    new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Children = { close, back, next } }
+                }
+            }
+        };
+        card.Measure(new Windows.Foundation.Size(360, double.PositiveInfinity));
+        double width = _helpOverlay.ActualWidth, height = _helpOverlay.ActualHeight, cardHeight = card.DesiredSize.Height;
+        double x = (width - 360) / 2, y = (height - cardHeight) / 2;
+        _helpCanvas.Children.Clear();
+        // A target that is not shown gets no highlight, and the card stays centred.
+        if (step.Target.ActualWidth > 0)
+        {
+            var bounds = step.Target.TransformToVisual(_helpOverlay).TransformBounds(new Windows.Foundation.Rect(0, 0, step.Target.ActualWidth, step.Target.ActualHeight));
+            var highlight = new Border
+            {
+                Width = bounds.Width + 8,
+                Height = bounds.Height + 8,
+                CornerRadius = new CornerRadius(8),
+                BorderThickness = new Thickness(2),
+                BorderBrush = HelpBrush(255, 98, 176, 255),
+                Background = HelpBrush(40, 255, 255, 255)
+            };
+            Canvas.SetLeft(highlight, bounds.X - 4);
+            Canvas.SetTop(highlight, bounds.Y - 4);
+            _helpCanvas.Children.Add(highlight);
+            // The card goes below the target, or above it when there is no room below.
+            x = Math.Clamp(bounds.X, 12, Math.Max(12, width - 372));
+            y = bounds.Bottom + 16 + cardHeight <= height ? bounds.Bottom + 16 : Math.Max(12, bounds.Y - cardHeight - 16);
+        }
+        Canvas.SetLeft(card, x);
+        Canvas.SetTop(card, y);
+        _helpCanvas.Children.Add(card);
+    }
+
+    private void EndHelpTour()
+    {
+        if (_helpOverlay is null)
+            return;
+        Root.RemoveHandler(UIElement.KeyDownEvent, _helpKeyHandler!);
+        Root.Children.Remove(_helpOverlay);
+        _helpOverlay = null;
+        _helpCanvas = null;
+        _helpKeyHandler = null;
+        ShowWorkspace(_helpOriginalWorkspace);
+        SetServerPage(_helpOriginalDatabasePage);
+        SettingsScrollViewer.ChangeView(null, _helpOriginalSettingsScrollOffset, null, true);
+    }
 
     #endregion
 
