@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowWhatsNewAsync(bool acknowledge)
     {
-        var formattedReleaseNotes = FormatReleaseNotesForDisplay(SelfUpdateService.CurrentReleaseNotes);
+        var formattedReleaseNotes = FormatReleaseNotesForDisplay(SelfUpdateService.ReadCurrentReleaseNotes());
         var textBlock = new TextBlock
         {
             Text = formattedReleaseNotes,
@@ -594,5 +594,31 @@ public sealed partial class MainWindow : Window
         ApplyDialogFramelessTheme(dialog);
 
         await ShowDialogAsync(dialog);
+    }
+
+    /// <summary>
+    /// Dialogs open in the window's popup layer, which does not take the theme set on Root, so the
+    /// dialog gets that theme here, without a border.
+    /// </summary>
+    private void ApplyDialogFramelessTheme(ContentDialog dialog)
+    {
+        dialog.RequestedTheme = Root.RequestedTheme;
+        dialog.BorderThickness = new Thickness(0);
+    }
+
+    private readonly SemaphoreSlim _dialogGate = new(1, 1);
+
+    /// <summary>Only one ContentDialog may be open at a time, so these dialogs wait their turn.</summary>
+    private async Task ShowDialogAsync(ContentDialog dialog)
+    {
+        await _dialogGate.WaitAsync();
+        try
+        {
+            await dialog.ShowAsync();
+        }
+        finally
+        {
+            _dialogGate.Release();
+        }
     }
 }
