@@ -71,9 +71,12 @@ public sealed class ProfileBridgeTests : IDisposable
 
     private long Experience() => Read("profile-snapshot.json").GetProperty("profile").GetProperty("experience").GetInt64();
 
-    private void RunHost(params string[] steps)
+    private void RunHost(params string[] steps) => Host(_game, steps);
+
+    /// <summary>Runs the host example with <paramref name="game"/> as game folder through the given steps.</summary>
+    internal static void Host(string game, params string[] steps)
     {
-        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ProfileBridgeHost"), steps.Prepend(_game))
+        var info = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "ProfileBridgeHost"), steps.Prepend(game))
         {
             RedirectStandardOutput = true,
         };
