@@ -10,8 +10,8 @@ using Xunit;
 namespace EVRIVO.Tests;
 
 /// <summary>
-/// A temporary install folder and temporary application-data folders, with AppPaths pointed at them the way the
-/// program does it.
+/// A temporary install folder and temporary application-data folders (existing, as on a real machine: .NET returns
+/// "" for a special folder that does not exist), with AppPaths pointed at them the way the program does it.
 /// </summary>
 public sealed class TempInstall : IDisposable
 {
@@ -20,8 +20,8 @@ public sealed class TempInstall : IDisposable
         Temp = Directory.CreateTempSubdirectory("evrivo-test-").FullName;
         Root = Path.Combine(Temp, "install");
         Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "appdata"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "localappdata"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "appdata")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Temp, "localappdata")).FullName);
         AppPaths.SetActiveEnvironment(Root, "main", databaseRoot);
     }
 

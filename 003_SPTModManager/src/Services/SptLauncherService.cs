@@ -15,6 +15,8 @@ public sealed class SptLauncherService
     private readonly JsonSerializerOptions _json = new() { PropertyNamingPolicy = null };
     private readonly LauncherRoutingService _routing = new();
 
+    public SptLauncherService() => LoadConfig();
+
     public LauncherConfig Config { get; private set; } = DefaultConfig();
     public string BackendUrl { get; private set; } = "https://127.0.0.1:6969";
     public LauncherLoginResult? CurrentLogin { get; private set; }
