@@ -20,8 +20,8 @@ public sealed class TempInstall : IDisposable
         Temp = Directory.CreateTempSubdirectory("evrivo-test-").FullName;
         Root = Path.Combine(Temp, "install");
         Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Temp, "appdata"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "localappdata"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "appdata")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Temp, "localappdata")).FullName);
         AppPaths.SetActiveEnvironment(Root, "main", databaseRoot);
     }
 
