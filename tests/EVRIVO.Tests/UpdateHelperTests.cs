@@ -111,8 +111,10 @@ public sealed class UpdateHelperTests : IDisposable
                 "--log", Path.Combine(_root, "logs", "update.log")
             },
         };
+        // The helper's fatal log goes under the application-data folder, which must exist: a temporary HOME holds it.
         info.Environment["HOME"] = _root;
         info.Environment.Remove("XDG_CONFIG_HOME");
+        Directory.CreateDirectory(Path.Combine(_root, ".config"));
         using var helper = Process.Start(info)!;
         Assert.True(helper.WaitForExit(30000));
         return helper.ExitCode;
