@@ -23,8 +23,7 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Dims the window and walks through the main controls, one highlighted target and card at a
-    /// time; Escape or Close ends the tour and the arrow keys step through it. The workspace, server
-    /// page and settings scroll position in use when it started are put back when it ends.
+    /// time; Escape or Close ends the tour and the arrow keys step through it.
     /// </summary>
     private void Help_Click(object sender, RoutedEventArgs e)
     {
@@ -33,8 +32,8 @@ public sealed partial class MainWindow
         _helpOriginalWorkspace = _activeWorkspace;
         _helpOriginalDatabasePage = DbPage.Visibility == Visibility.Visible;
         _helpOriginalSettingsScrollOffset = SettingsScrollViewer.VerticalOffset;
-        _helpSteps = new List<HelpTourStep>
-        {
+        _helpSteps =
+        [
             new(MainEnvironmentCardContainer, "SPT FIKA", "Your SPT FIKA installation. Click its card to make it the active environment."),
             new(RaidSeasonEnvironmentCardContainer, "Raid Season", "The separate Raid Season installation, with its own mods and settings. Click its card to switch to it."),
             new(StartModUpdateButton, "Mod Update", "Brings the active environment's mods in line with its mod database.", WorkspaceKind.Mods),
@@ -44,15 +43,13 @@ public sealed partial class MainWindow
             new(SettingsCard, "Settings", "Installation folders, update channel, startup and tray behaviour.", WorkspaceKind.Settings),
             new(DbTree, "Mod Database", "Browse the mod database and choose which paths are included, excluded or protected.", null, true),
             new(CheckUpdatesButton, "Manager Updates", "Checks for a new version of this manager on the selected update channel.")
-        };
+        ];
         _helpSteps.RemoveAll(step => step.DatabasePage && ServerTabs.Visibility != Visibility.Visible);
         _helpStepIndex = 0;
         _helpLastBroughtIntoViewIndex = -1;
         _helpCanvas = new Canvas();
         _helpOverlay = new Grid { Background = HelpBrush(120, 0, 0, 0), Children = { _helpCanvas } };
-        Grid.SetRowSpan(_helpOverlay, Math.Max(1, Root.RowDefinitions.Count));
-        Grid.SetColumnSpan(_helpOverlay, Math.Max(1, Root.ColumnDefinitions.Count));
-        Canvas.SetZIndex(_helpOverlay, 1000);
+        Grid.SetRowSpan(_helpOverlay, Root.RowDefinitions.Count);
         _helpOverlay.SizeChanged += (_, _) => DrawHelpStep();
         _helpKeyHandler = (_, args) =>
         {
@@ -75,7 +72,7 @@ public sealed partial class MainWindow
             EndHelpTour();
             return;
         }
-        if (next < 0 || _helpOverlay is null)
+        if (next < 0)
             return;
         _helpStepIndex = next;
         var step = _helpSteps[next];

@@ -45,14 +45,12 @@ namespace EFT
 
     public enum EPlayerSide
     {
-        Usec = 1,
-        Bear = 2
+        Usec = 1
     }
 
     public enum EMemberCategory
     {
-        Default = 0,
-        UniqueId = 2
+        Default = 0
     }
 
     public sealed class Inventory

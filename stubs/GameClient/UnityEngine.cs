@@ -80,8 +80,6 @@ namespace UnityEngine
 
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value) => activeSelf = value;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)

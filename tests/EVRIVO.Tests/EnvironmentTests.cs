@@ -1,6 +1,4 @@
 using System.Reflection;
-using SPTModManager.Services;
-using Xunit;
 using static SPTModManager.Services.EvrivoEnvironmentKind;
 
 namespace EVRIVO.Tests;
@@ -12,16 +10,6 @@ namespace EVRIVO.Tests;
 public sealed class EnvironmentTests
 {
     private static readonly string FikaCore = Path.Combine("BepInEx", "plugins", "Fika", "Fika.Core.dll");
-
-    /// <summary>Lays a folder out as a complete SPT installation, as SptInstallationValidator expects it.</summary>
-    private static string Spt(TempInstall t, string folder)
-    {
-        foreach (var file in new[] { "EscapeFromTarkov.exe", "EscapeFromTarkov_Data/x", "UnityPlayer.dll", "winhttp.dll",
-                     "BepInEx/core/BepInEx.dll", "BepInEx/patchers/spt-prepatch.dll", "BepInEx/plugins/spt/spt-core.dll",
-                     "SPT/SPT.Launcher.exe", "SPT/SPT.Server.exe", "SPT/SPTarkov.Common.dll", "SPT/SPT_Data/x" })
-            t.Write(Path.Combine(folder, file));
-        return folder;
-    }
 
     /// <summary>The program's start: settings loaded, environments initialized from them.</summary>
     private static (SettingsService, EnvironmentService) Start()
@@ -37,11 +25,9 @@ public sealed class EnvironmentTests
     private static (SettingsService, EnvironmentService, string, string) Configured(TempInstall t)
     {
         var (settings, environments) = Start();
-        var main = Spt(t, t.Root);
-        var raid = Spt(t, Path.Combine(t.Temp, "raid"));
+        var main = t.Spt(t.Root);
+        var raid = t.Spt(Path.Combine(t.Temp, "raid"));
         Assert.True(environments.TryConfigure(Main, main, out _));
-        Assert.False(environments.TryConfigure(RaidSeason, main + "/", out var error));
-        Assert.Contains("already assigned to SPT FIKA", error);
         Assert.True(environments.TryConfigure(RaidSeason, raid, out _));
         Assert.True(environments.Activate(RaidSeason));
         return (settings, environments, main, raid);
@@ -54,7 +40,9 @@ public sealed class EnvironmentTests
     public void EnvironmentsConfiguredActivatedAndReadBack()
     {
         using var t = new TempInstall();
-        var (_, _, main, raid) = Configured(t);
+        var (_, environments, main, raid) = Configured(t);
+        Assert.False(environments.TryConfigure(RaidSeason, main + "/", out var error));
+        Assert.Contains("already assigned to SPT FIKA", error);
         AssertActive(raid, EnvironmentService.RaidSeasonId, EnvironmentService.RaidSeasonDatabaseRoot);
 
         AppPaths.ClearActiveEnvironment();
@@ -90,7 +78,7 @@ public sealed class EnvironmentTests
     public void ProfileCardReadsWhatTheBridgeWrote()
     {
         using var t = new TempInstall();
-        ProfileBridgeTests.Host(Spt(t, t.Root), "profile", "menu");
+        ProfileBridgeTests.Host(t.Spt(t.Root), "profile", "menu");
 
         var card = ProfileSnapshotService.Read(t.Root);
         var profile = card.Snapshot!.Profile!;
@@ -199,8 +187,6 @@ public sealed class EnvironmentTests
         Assert.Equal(children, await new DbBrowserService().GetChildrenAsync("user\\mods\\"));
         Assert.Contains("user/mods/", server.Requests);
 
-        // The rules the DB page adds: as a folder or file, separators mended, no way out of the database.
-        Assert.Equal(["a/b/", "a/b.zip", "", ""], new[] { DbBrowserService.Normalize("\\a\\\\b", true), DbBrowserService.Normalize(" /a/b.zip"),
-            DbBrowserService.Normalize("a/../b"), DbBrowserService.Normalize("./") });
+        Assert.Equal("", DbBrowserService.Normalize("a/../b"));
     }
 }

@@ -1,8 +1,5 @@
 using System.Diagnostics;
 using System.Net.Sockets;
-using SPTModManager.Models;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -23,12 +20,10 @@ public sealed class FikaServerTests : IDisposable
     public FikaServerTests()
     {
         _port = TempInstall.FreePort();
-        foreach (var file in new[] { "EscapeFromTarkov.exe", "UnityPlayer.dll", "winhttp.dll", "BepInEx/core/BepInEx.dll",
-            "BepInEx/patchers/spt-prepatch.dll", "BepInEx/plugins/spt/spt-core.dll", "SPT/SPT.Launcher.exe", "SPT/SPTarkov.Common.dll",
-            "BepInEx/plugins/Fika/Fika.Core.dll", "BepInEx/plugins/Fika/Fika.Headless.dll", "HeadlessConfig.json",
+        _t.Spt(_t.Root);
+        foreach (var file in new[] { "BepInEx/plugins/Fika/Fika.Core.dll", "BepInEx/plugins/Fika/Fika.Headless.dll", "HeadlessConfig.json",
             "SPT/user/mods/fika-server/FikaServer.dll", "SPT/user/mods/fika-server/FikaShared.dll", "SPT/user/mods/fika-server/assets/configs/fika.jsonc" })
             _t.Write(file);
-        Directory.CreateDirectory(Path.Combine(_t.Root, "EscapeFromTarkov_Data"));
         _t.Write("SPT/SPT_Data/configs/http.json", $$"""{"ip":"127.0.0.1","port":{{_port}}}""");
         Profile(HeadlessId, "headless_a1b2");
         Profile("6650a1b2c3d4e5f607654321", "Raven");

@@ -2,8 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -70,9 +68,7 @@ public sealed class ModSyncTests : IDisposable
 
     private string Put(string name, string content)
     {
-        var path = Path.Combine(_db, name);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, content);
+        _install.Write(Path.Combine(_db, name), content);
         return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(content))).ToLowerInvariant();
     }
 

@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using SPTModManager.Models;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 

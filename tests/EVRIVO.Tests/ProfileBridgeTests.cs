@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Text.Json;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -11,12 +10,9 @@ namespace EVRIVO.Tests;
 /// </summary>
 public sealed class ProfileBridgeTests : IDisposable
 {
-    private readonly string _game = Directory.CreateTempSubdirectory("evrivo-game-").FullName;
+    private readonly TempInstall _t = new();
 
-    public void Dispose()
-    {
-        try { Directory.Delete(_game, true); } catch { }
-    }
+    public void Dispose() => _t.Dispose();
 
     [Fact]
     public void StatusWaitsForProfileThenSnapshotCarriesIt()
@@ -57,21 +53,20 @@ public sealed class ProfileBridgeTests : IDisposable
     [Fact]
     public void HeadlessFikaInstallationDisablesBridge()
     {
-        var fika = Directory.CreateDirectory(Path.Combine(_game, "BepInEx", "plugins", "Fika")).FullName;
-        File.WriteAllBytes(Path.Combine(fika, "Fika.Headless.dll"), []);
+        _t.Write("BepInEx/plugins/Fika/Fika.Headless.dll", "");
 
         RunHost();
 
-        Assert.False(Directory.Exists(Path.Combine(_game, ".evrivo")));
+        Assert.False(Directory.Exists(Path.Combine(_t.Root, ".evrivo")));
     }
 
-    private string Output(string name) => Path.Combine(_game, ".evrivo", "profile-bridge", name);
+    private string Output(string name) => Path.Combine(_t.Root, ".evrivo", "profile-bridge", name);
 
     private JsonElement Read(string name) => JsonDocument.Parse(File.ReadAllText(Output(name))).RootElement;
 
     private long Experience() => Read("profile-snapshot.json").GetProperty("profile").GetProperty("experience").GetInt64();
 
-    private void RunHost(params string[] steps) => Host(_game, steps);
+    private void RunHost(params string[] steps) => Host(_t.Root, steps);
 
     /// <summary>Runs the host example with <paramref name="game"/> as game folder through the given steps.</summary>
     internal static void Host(string game, params string[] steps)

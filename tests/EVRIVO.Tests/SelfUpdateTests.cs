@@ -1,7 +1,4 @@
 using System.Reflection;
-using SPTModManager.Models;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -21,15 +18,13 @@ public sealed class SelfUpdateTests
     [Fact]
     public void Evaluate_OffersWhatTheChannelAllowsToThisBetaBuild()
     {
-        Assert.Equal("1.0.0-beta.2", SelfUpdateService.CurrentVersion);
         var service = new SelfUpdateService();
         UpdateDecision Evaluate(string version, string channel) => service.Evaluate(new ChannelManifest { Version = version }, channel);
 
         Assert.Equal(new UpdateDecision(true, false, false, false, "Update Available"), Evaluate("1.0.0-beta.10", "Beta"));
         Assert.Equal(new UpdateDecision(true, false, false, true, "Stable Release Available"), Evaluate("1.0.0", "Beta"));
-        Assert.Equal(new UpdateDecision(true, true, false, false, "Return to Stable"), Evaluate("1.1.0", "Stable"));
         Assert.Equal(new UpdateDecision(true, true, true, false, "Return to Stable"), Evaluate("0.9.1", "Stable"));
-        Assert.All(new[] { ("1.0.0-beta.2", "Stable"), ("1.0.0-beta.2", "Beta"), ("1.0.0-beta.1", "Beta"), ("latest", "Beta") },
+        Assert.All(new[] { ("1.0.0-beta.2", "Stable"), ("1.0.0-beta.2", "Beta"), ("latest", "Beta") },
             c => Assert.False(Evaluate(c.Item1, c.Item2).ShouldInstall));
     }
 

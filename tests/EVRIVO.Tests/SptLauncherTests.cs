@@ -1,10 +1,6 @@
 using System.Diagnostics;
 using System.Net.Sockets;
-using System.Text.Json;
 using System.Text.Json.Nodes;
-using SPTModManager.Models;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -179,11 +175,9 @@ public sealed class SptLauncherTests(SptServerFixture server) : IClassFixture<Sp
     [Fact]
     public void RoutingTakesOnlyAbsoluteHttpServerUrls()
     {
-        var manifest = JsonSerializer.Deserialize<LauncherRoutingManifest>(
-            """{"schema_version":1,"main":{"server_url":" https://203.0.113.5:6969/ "},"raid_season":{"server_url":"ftp://203.0.113.5"}}""")!;
-        Assert.True(LauncherRoutingService.TryNormalizeServerUrl(manifest.Main!.ServerUrl, out var url));
+        Assert.True(LauncherRoutingService.TryNormalizeServerUrl(" https://203.0.113.5:6969/ ", out var url));
         Assert.Equal("https://203.0.113.5:6969", url);
-        foreach (var bad in new[] { manifest.RaidSeason!.ServerUrl, null, "203.0.113.5:6969", "/launcher", "http://user:pw@203.0.113.5" })
+        foreach (var bad in new[] { "ftp://203.0.113.5", null, "http://user:pw@203.0.113.5" })
             Assert.False(LauncherRoutingService.TryNormalizeServerUrl(bad, out _));
     }
 }

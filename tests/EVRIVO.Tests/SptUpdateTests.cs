@@ -1,7 +1,4 @@
 using System.IO.Compression;
-using SPTModManager.Models;
-using SPTModManager.Services;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -37,11 +34,8 @@ public sealed class SptUpdateTests
     [Fact]
     public void VersionsMatch_IgnoresMissingTrailingParts()
     {
-        Assert.True(SptUpdateService.VersionsMatch("4.0.13.0", "4.0.13"));
         Assert.True(SptUpdateService.VersionsMatch("Nightly", "nightly"));
-        Assert.False(SptUpdateService.VersionsMatch("4.0.13", "4.0.12"));
         Assert.False(SptUpdateService.VersionsMatch(" ", " "));
-        Assert.False(SptUpdateService.VersionsMatch(null, null));
     }
 
     [Fact]

@@ -1,8 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using SPTModManager.Services;
-using Xunit;
 
 // The manager's services keep static state (AppPaths, the Fika role, the runtime registry): tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,14 +13,14 @@ namespace EVRIVO.Tests;
 /// </summary>
 public sealed class TempInstall : IDisposable
 {
-    public TempInstall(string databaseRoot = "")
+    public TempInstall()
     {
         Temp = Directory.CreateTempSubdirectory("evrivo-test-").FullName;
         Root = Path.Combine(Temp, "install");
         Directory.CreateDirectory(Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Temp, "appdata")).FullName);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Temp, "localappdata")).FullName);
-        AppPaths.SetActiveEnvironment(Root, "main", databaseRoot);
+        AppPaths.SetActiveEnvironment(Root, "main", "");
     }
 
     public string Temp { get; }
@@ -43,6 +41,16 @@ public sealed class TempInstall : IDisposable
         var path = Write(relativePath, "#!/bin/sh\n" + body + "\n");
         File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
+    }
+
+    /// <summary>Lays a folder out as a complete SPT installation, as SptInstallationValidator expects it.</summary>
+    public string Spt(string folder)
+    {
+        foreach (var file in new[] { "EscapeFromTarkov.exe", "EscapeFromTarkov_Data/x", "UnityPlayer.dll", "winhttp.dll",
+                     "BepInEx/core/BepInEx.dll", "BepInEx/patchers/spt-prepatch.dll", "BepInEx/plugins/spt/spt-core.dll",
+                     "SPT/SPT.Launcher.exe", "SPT/SPT.Server.exe", "SPT/SPTarkov.Common.dll", "SPT/SPT_Data/x" })
+            Write(Path.Combine(folder, file));
+        return folder;
     }
 
     public void Dispose()

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using Xunit;
 
 namespace EVRIVO.Tests;
 
@@ -9,14 +8,14 @@ namespace EVRIVO.Tests;
 /// </summary>
 public sealed class UpdateHelperTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("evrivo-helper-").FullName;
+    private readonly TempInstall _t = new();
     private readonly List<int> _started = new();
 
     public void Dispose()
     {
         foreach (var pid in _started)
             try { Process.GetProcessById(pid).Kill(); } catch { }
-        try { Directory.Delete(_root, true); } catch { }
+        _t.Dispose();
     }
 
     [Fact]
@@ -39,7 +38,7 @@ public sealed class UpdateHelperTests : IDisposable
     public void NormalizeRemovesIdenticalVersionedCopyAndRefusesDifferentOne()
     {
         var canonical = Script("SPT Mod Manager.exe", "canonical", stays: true);
-        var versioned = Path.Combine(_root, "SPT Mod Manager 1.2.0.exe");
+        var versioned = Path.Combine(_t.Root, "SPT Mod Manager 1.2.0.exe");
         File.Copy(canonical, versioned);
 
         Assert.Equal(0, RunHelper("normalize", versioned, canonical, Sha256(versioned)));
@@ -78,17 +77,11 @@ public sealed class UpdateHelperTests : IDisposable
         Assert.False(File.Exists(target + ".rollback"));
     }
 
-    private string Marker => Path.Combine(_root, "restarted.txt");
+    private string Marker => Path.Combine(_t.Root, "restarted.txt");
 
     /// <summary>A program to restart: it records its name and pid, then stays alive or exits at once.</summary>
     private string Script(string name, string label, bool stays)
-    {
-        var path = Path.Combine(_root, name);
-        var tail = stays ? "exec sleep 60" : "exit 3";
-        File.WriteAllText(path, $"#!/bin/sh\necho \"{label} $$\" > '{Marker}'\n{tail}\n");
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        return path;
-    }
+        => _t.Script(name, $"echo \"{label} $$\" > '{Marker}'\n" + (stays ? "exec sleep 60" : "exit 3"));
 
     private string WaitForMarker()
     {
@@ -108,13 +101,9 @@ public sealed class UpdateHelperTests : IDisposable
             {
                 "--mode", mode, "--wait-pid", exited.Id.ToString(), "--source", source, "--target", target,
                 "--restart", target, "--sha256", sha256, "--replace-existing", "false",
-                "--log", Path.Combine(_root, "logs", "update.log")
+                "--log", Path.Combine(_t.Root, "logs", "update.log")
             },
         };
-        // The helper's fatal log goes under the application-data folder, which must exist: a temporary HOME holds it.
-        info.Environment["HOME"] = _root;
-        info.Environment.Remove("XDG_CONFIG_HOME");
-        Directory.CreateDirectory(Path.Combine(_root, ".config"));
         using var helper = Process.Start(info)!;
         Assert.True(helper.WaitForExit(30000));
         return helper.ExitCode;

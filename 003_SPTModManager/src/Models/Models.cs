@@ -38,9 +38,6 @@ public sealed record SptInstallationValidation(
     /// </summary>
     public bool HasIncompleteHeadlessFingerprint => HasAnyHeadlessIndicator && !HasCompleteHeadlessFingerprint;
 
-    /// <summary>
-    /// A clean live game: the client files are present and neither BepInEx nor SPT is.
-    /// </summary>
     public bool IsValidRetailEft => HasGameExecutable && HasGameData && HasUnityPlayer && !HasBepInEx && !HasSptServer && !HasSptLauncher && !HasSptData;
 }
 

@@ -3,9 +3,6 @@ using Microsoft.Win32;
 
 namespace SPTModManager.Services;
 
-/// <summary>
-/// Finds the live Escape from Tarkov install and reads a client's build.
-/// </summary>
 public static class RetailEftDetector
 {
     /// <summary>

@@ -14,9 +14,7 @@ public static class SptSettingsTransferService
     {
         var source = SettingsFolder(sourceRoot);
         var destination = SettingsFolder(destinationRoot);
-        var error = source.Length == 0 || destination.Length == 0 ? "Both installation folders must be set."
-            : SptInstallationValidator.SamePath(sourceRoot, destinationRoot) ? "SPT FIKA and Raid Season use the same installation folder."
-            : null;
+        var error = SptInstallationValidator.SamePath(sourceRoot, destinationRoot) ? "SPT FIKA and Raid Season use the same installation folder." : null;
         return new(error, Files(source).Any(), source, destination, Files(destination).Count());
     }
 
@@ -36,11 +34,7 @@ public static class SptSettingsTransferService
         return new(copied, overwritten);
     }
 
-    private static string SettingsFolder(string root)
-    {
-        var full = SptInstallationValidator.Normalize(root);
-        return full.Length == 0 ? "" : Path.Combine(full, "SPT", "user", "sptSettings");
-    }
+    private static string SettingsFolder(string root) => Path.Combine(SptInstallationValidator.Normalize(root), "SPT", "user", "sptSettings");
 
     private static IEnumerable<string> Files(string folder) =>
         Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories) : [];

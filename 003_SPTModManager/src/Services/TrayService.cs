@@ -15,7 +15,6 @@ public sealed class TrayService : IDisposable
     private readonly DispatcherQueue _queue;
     private readonly WndProc _wndProc;
     private readonly nint _hwnd, _menu, _icon;
-    private readonly bool _ownsIcon;
     private bool _disposed;
 
     public event Action? ShowRequested;
@@ -41,9 +40,6 @@ public sealed class TrayService : IDisposable
 
         string? iconPath = AppIconService.GetIconPath();
         _icon = iconPath is null ? 0 : LoadImage(0, iconPath, 1, 0, 0, 0x10 | 0x40); // IMAGE_ICON, LR_LOADFROMFILE | LR_DEFAULTSIZE
-        _ownsIcon = _icon != 0;
-        if (!_ownsIcon)
-            _icon = LoadIcon(0, 32512); // IDI_APPLICATION
         var data = IconData();
         data.uFlags = 0x1 | 0x2 | 0x4; // NIF_MESSAGE | NIF_ICON | NIF_TIP
         data.uCallbackMessage = WmApp;
@@ -96,8 +92,7 @@ public sealed class TrayService : IDisposable
         Shell_NotifyIcon(NimDelete, ref data);
         DestroyMenu(_menu);
         DestroyWindow(_hwnd);
-        if (_ownsIcon)
-            DestroyIcon(_icon);
+        DestroyIcon(_icon);
     }
 
     private delegate nint WndProc(nint hwnd, int msg, nint wParam, nint lParam);
@@ -146,6 +141,5 @@ public sealed class TrayService : IDisposable
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(nint hwnd);
     [DllImport("user32.dll")] private static extern bool PostMessage(nint hwnd, int msg, nint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint LoadImage(nint instance, string name, int type, int cx, int cy, int flags);
-    [DllImport("user32.dll")] private static extern nint LoadIcon(nint instance, nint name);
     [DllImport("user32.dll")] private static extern bool DestroyIcon(nint icon);
 }

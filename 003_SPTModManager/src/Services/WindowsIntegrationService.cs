@@ -10,21 +10,20 @@ public static class WindowsIntegrationService
 
     /// <summary>
     /// Asks every process running this exact executable to close its main window, waits up to
-    /// graceMs, then kills it with its child processes. True when all of them have exited.
+    /// graceMs, then kills it with its child processes.
     /// </summary>
-    public static bool GracefulCloseExecutable(string path, int graceMs)
+    public static void GracefulCloseExecutable(string path, int graceMs)
     {
-        var closed = true;
         foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(path)))
         {
             using (process)
             {
                 try
                 {
-                    if (!string.Equals(process.MainModule?.FileName, Path.GetFullPath(path), StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!SptInstallationValidator.SamePath(process.MainModule?.FileName, path)) continue;
                     if (process.CloseMainWindow()) process.WaitForExit(graceMs);
                     if (!process.HasExited) process.Kill(true);
-                    closed &= process.WaitForExit(graceMs);
+                    process.WaitForExit(graceMs);
                 }
                 catch (Exception ex)
                 {
@@ -32,7 +31,6 @@ public static class WindowsIntegrationService
                 }
             }
         }
-        return closed;
     }
 
     /// <summary>
@@ -48,7 +46,7 @@ public static class WindowsIntegrationService
 
     /// <summary>Only the canonical executable, the one self-update replaces, is registered.</summary>
     public static bool IsStartupEligibleInstallation()
-        => OperatingSystem.IsWindows() && string.Equals(Path.GetFileName(AppPaths.ExecutablePath), AppIdentity.CanonicalFileName, StringComparison.OrdinalIgnoreCase);
+        => string.Equals(Path.GetFileName(AppPaths.ExecutablePath), AppIdentity.CanonicalFileName, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Sets or removes the HKCU Run entry; false when startup could not be enabled.</summary>
     public static bool ApplyStartup(bool enable)
