@@ -141,7 +141,7 @@ public sealed class ModSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task SimulationReportsChangesAndChangesNothing()
+    public async Task SimulationReportsChangesCompletesAndChangesNothing()
     {
         WriteManifest();
         _install.Write(B, "old");
@@ -149,7 +149,8 @@ public sealed class ModSyncTests : IDisposable
 
         var result = await Run(simulation: true);
 
-        Assert.True(result.Simulation);
+        // A completed dry run does not stop the batch over both client environments.
+        Assert.True(result.Simulation && result.Success);
         Assert.Equal((3, 1, 0, 0), (result.Stats.WouldDownload, result.Stats.WouldDelete, result.Stats.Downloaded, result.Stats.Deleted));
         Assert.Equal("old", Read(B));
         Assert.Null(Read(A));
@@ -216,10 +217,6 @@ public sealed class ModSyncTests : IDisposable
         // Events for the sync's own writes may arrive after it ends; the next run clears them.
         await Task.Delay(1000);
         Assert.True((await Run()).Success);
-        // A clean restart keeps the journal: with nothing changed, no local file is visited.
-        _watcher.MarkCleanShutdown(true);
-        _watcher.Dispose();
-        OpenManager();
         Assert.Equal(0, (await Run()).Stats.Scanned);
         Assert.Contains(_log, l => l.Contains("no local files touched"));
 
@@ -233,20 +230,41 @@ public sealed class ModSyncTests : IDisposable
     }
 
     [Fact]
-    public async Task SyncAfterUncleanShutdownReconcilesEveryFile()
+    public async Task FirstSyncAfterCleanRestartReconcilesFilesChangedWhileClosed()
     {
         WriteManifest();
         Assert.True((await Run()).Success);
-        // The manager ends without MarkCleanShutdown(true); a file goes missing while it is not running.
+        _watcher.MarkCleanShutdown(true);
         _watcher.Dispose();
         File.Delete(Local(A));
+        File.WriteAllText(Local(B), "edited by hand");
         OpenManager();
 
         var result = await Run();
 
         Assert.True(result.Success);
         Assert.Contains(_log, l => l.Contains("metadata reconciliation"));
-        Assert.Equal((1, 0), (result.Stats.Downloaded, result.Stats.FastSkipped));
-        Assert.Equal("a1", Read(A));
+        Assert.Equal((2, 0), (result.Stats.Downloaded, result.Stats.FastSkipped));
+        Assert.Equal(["a1", "b1"], new[] { A, B }.Select(Read));
+    }
+
+    [Fact]
+    public async Task RemovedExcludeRuleBringsBackTheFileChangedWhileExcluded()
+    {
+        const string config = "BepInEx/plugins/A/config/config.json";
+        _manifest[config] = Put(config, "c1");
+        WriteManifest();
+        Assert.True((await Run()).Success);
+        _settings.Settings.CurrentEnvironment.DbExcludePrefixes.Add("BepInEx/plugins/A/config");
+        _manifest[config] = Put(config, "c2");
+        WriteManifest();
+        Assert.True((await Run()).Success);
+        Assert.Equal("c1", Read(config));
+
+        _settings.Settings.CurrentEnvironment.DbExcludePrefixes.Clear();
+        var result = await Run();
+
+        Assert.Equal((true, 1), (result.Success, result.Stats.Downloaded));
+        Assert.Equal("c2", Read(config));
     }
 }

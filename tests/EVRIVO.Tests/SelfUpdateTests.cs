@@ -99,13 +99,12 @@ public sealed class SelfUpdateTests
         AsProcess(canonical, () => Assert.False(ExecutableNameNormalizationService.HandleBeforeUi()));
         Assert.False(File.Exists(helper));
         // The same build under a versioned name is handed to the helper without asking. Starting it is Windows' part:
-        // here the start fails and the message box that would report it (user32) is not there.
-        AsProcess(install.Write("SPT Mod Manager 1.1.0.exe", "build"), () =>
-        {
-            try { ExecutableNameNormalizationService.HandleBeforeUi(); } catch (DllNotFoundException) { }
-        });
+        // here the start fails, is logged, and the message box that would report it (user32) is not there.
+        AppLog.Initialize();
+        AsProcess(install.Write("SPT Mod Manager 1.1.0.exe", "build"),
+            () => Assert.Throws<DllNotFoundException>(() => ExecutableNameNormalizationService.HandleBeforeUi()));
         Assert.True(File.Exists(helper));
-        Assert.Equal("build", File.ReadAllText(canonical));
+        Assert.Contains($"start process '{helper}'", File.ReadAllText(AppLog.LogPath));
     }
 
     [Fact]

@@ -237,6 +237,11 @@ namespace SPTModManager.Services;
                     }
                 }
 
+                // Excluded paths leave the remote set, so neither newLocal nor the saved remote set
+                // holds them. Once their rule is removed, a later run sees them as added.
+                var excludePrefixes = _settings.Settings.CurrentEnvironment.DbExcludePrefixes ?? new List<string>();
+                foreach (var key in remote.Keys.Where(k => IsUnderAny(k, excludePrefixes)).ToList()) remote.Remove(key);
+
                 // The diff is computed against the previous run's remote set. Include-index files
                 // take part, so adding an include rule shows up as added keys.
                 var added = remote.Keys.Except(cacheRemote.Keys, StringComparer.OrdinalIgnoreCase).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -342,7 +347,6 @@ namespace SPTModManager.Services;
                     else EmitLog("🔎 Prune plan is clean — no extra managed files or folders found.");
                 }
 
-                var excludePrefixes = _settings.Settings.CurrentEnvironment.DbExcludePrefixes ?? new List<string>();
                 for (int i = 0; i < visitEntries.Count; i++)
                 {
                     // Cancellation is checked before waiting on the pause gate. Cancel also sets
@@ -351,8 +355,7 @@ namespace SPTModManager.Services;
                     _pause.Wait(ct);
                     var f = visitEntries[i];
                     var nf = Normalize(f.Name);
-                    // Excluded paths are skipped before any progress or count. They also stay out
-                    // of newLocal, so a later run treats them as unverified.
+                    // Excluded listing-fallback entries are skipped before any progress or count.
                     if (IsUnderAny(nf, excludePrefixes)) continue;
                     // SafeLocalPath rejects names that resolve outside the install root, such as
                     // ones using "..". Those count as failures, so the cache is not saved for this
@@ -473,13 +476,15 @@ namespace SPTModManager.Services;
                         _watcher.CompleteSync(beforeWatcher, true);
                         EmitLog("🧪 Simulation found no file changes — verified sync cache and watcher journal were updated.");
                     }
+                    // A completed dry run counts as a success; finally runs no server policy for it.
+                    postOperationHandled = true;
                 }
                 else
                 {
                     SaveCache(remote, newLocal, newIncludeCache);
                     _watcher.CompleteSync(beforeWatcher, true);
                     EmitLog($"💾 Mod sync cache saved: {newLocal.Count} verified file record(s).");
-                    // postOperationHandled is set only on a successful real run or on the clean
+                    // postOperationHandled is set only on a run without failures or on the clean
                     // fast path. Failures and cancellations take the restore-previous path in
                     // finally.
                     postOperationHandled = true;

@@ -6,8 +6,8 @@ namespace SPTModManager.Services;
 /// <summary>
 /// Journals the paths changed under the managed mod folders, so a sync revisits only those. Each
 /// change takes the next generation. A sync clears only entries no newer than its snapshot, and
-/// the sync's own writes are ignored. Without a trusted journal (unclean shutdown, watcher off or
-/// unable to watch) the next sync must reconcile every file.
+/// the sync's own writes are ignored. Without a trusted journal (a new session, as nobody watched
+/// before it, or the watcher off or unable to watch) the next sync must reconcile every file.
 /// </summary>
 public sealed class ModWatcherService : IDisposable
 {
@@ -37,7 +37,7 @@ public sealed class ModWatcherService : IDisposable
         {
             _stateFile = AppPaths.ModWatcherStateFile;
             _state = Load() ?? new WatcherState { Mode = Mode };
-            if (!_state.CleanShutdown || !_state.WatcherEnabled) _state.RequiresReconciliation = true;
+            _state.RequiresReconciliation = true;
             _state.CleanShutdown = false;
             _state.WatcherEnabled = _settings.Settings.ModFileWatcherEnabled;
             _state.LastStartedAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
