@@ -75,7 +75,7 @@ public sealed class FikaServerTests : IDisposable
     {
         Verify();
 
-        // Stop and restart find the processes by their Windows executable name, which no process here has.
+        // Only the start runs here: stop and restart find the processes by their Windows executable name, which none here has.
         Assert.True(await FikaServerRuntimeService.StartStackAsync(_log.Add));
         Assert.True(PortAnswers());
         Assert.Single(Pids("SPT/SPT.Server.exe"));
