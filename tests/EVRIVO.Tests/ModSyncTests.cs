@@ -109,7 +109,7 @@ public sealed class ModSyncTests : IDisposable
     {
         Put("BepInEx/plugins/Inc/i.dll", "i1");
         Put("BepInEx/plugins/Inc/sub/j.dll", "j1");
-        _settings.Settings.CurrentEnvironment.DbIncludePrefixes.Add("BepInEx/plugins/Inc");
+        _settings.Settings.CurrentEnvironment.DbIncludePrefixes.AddRange(["BepInEx/plugins/Inc", "BepInEx/plugins/A"]);
         WriteManifest();
 
         var result = await Run();
@@ -117,8 +117,11 @@ public sealed class ModSyncTests : IDisposable
         Assert.True(result.Success);
         Assert.Equal(5, result.Stats.Downloaded);
         Assert.Equal(["i1", "j1"], new[] { "BepInEx/plugins/Inc/i.dll", "BepInEx/plugins/Inc/sub/j.dll" }.Select(Read));
+        // The manifest keeps the path it lists: a DB copy that no longer matches its hash is not taken.
+        Put(A, "a2");
         var second = await Run();
         Assert.True(second.Success && second.Stats.Downloaded == 0);
+        Assert.Equal("a1", Read(A));
     }
 
     [Fact]

@@ -28,8 +28,10 @@ public sealed class DbIncludeIndex
 }
 
 /// <summary>
-/// Persisted sync state; Mode defaults to client and SavedAt is zero until set.
+/// Persisted sync state; Mode defaults to client and SavedAt is zero until set. Loading fills the
+/// dictionaries below, so they keep their comparer.
 /// </summary>
+[JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
 public sealed class ModSyncCache
 {
     [JsonPropertyName("schema")]

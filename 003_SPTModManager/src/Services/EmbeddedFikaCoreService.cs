@@ -257,11 +257,15 @@ public static class EmbeddedFikaCoreService
                 // Reading MainModule of another process can throw for access reasons.
                 string? path = process.MainModule?.FileName;
                 if (!string.IsNullOrWhiteSpace(path) && SptInstallationValidator.SamePath(path, expectedExe))
+                {
+                    Array.ForEach(processes, p => p.Dispose());
                     return true;
+                }
             }
             catch
             {
                 // Treat an unreadable executable as a running game from this root.
+                Array.ForEach(processes, p => p.Dispose());
                 return true;
             }
             finally

@@ -42,7 +42,8 @@ public static class FikaServerRuntimeService
 
         // The name lookup drops the extension, since process names have no ".exe". Each process is
         // disposed whether or not it matches.
-        foreach (var process in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(normalized)))
+        var processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(normalized));
+        foreach (var process in processes)
         {
             try
             {
@@ -50,7 +51,10 @@ public static class FikaServerRuntimeService
                 // different bitness. Such processes are skipped rather than stopping the scan.
                 var module = process.MainModule?.FileName;
                 if (!string.IsNullOrWhiteSpace(module) && string.Equals(Path.GetFullPath(module), normalized, StringComparison.OrdinalIgnoreCase))
+                {
+                    Array.ForEach(processes, p => p.Dispose());
                     return true;
+                }
             }
             catch
             {

@@ -84,7 +84,7 @@ public sealed class LauncherRoutingService
             {
                 // Per-source timeout. Try the next official database before falling back.
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 // Offline means no Internet, the file has not been published yet, or the CDN path is unreachable.
             }

@@ -208,15 +208,14 @@ namespace SPTModManager.Services;
                     {
                         includeIndexFallback = true;
                         EmitLog("⚠️ DB Include index is not published yet — using the slower compatibility check for this run.");
-                        // Fallback entries carry no hash. HEAD metadata is fetched only for paths
-                        // not already covered by the manifest, so those entries are compared by
-                        // size, date and ETag instead.
+                        // Fallback entries carry no hash, so they are compared by size, date and
+                        // ETag instead. As with the index, the manifest wins for a path it lists.
                         var entries = await BuildIncludeEntriesFromListingsAsync(dbIncludes, ct);
-                        fallbackFiles.AddRange(entries);
                         foreach (var entry in entries)
                         {
                             if (manifestByKey.ContainsKey(Normalize(entry.Name))) continue;
                             entry.IncludeRemoteMetadata = await FetchRemoteMetadataAsync(entry.Url, ct);
+                            fallbackFiles.Add(entry);
                         }
                     }
                     else
@@ -693,7 +692,7 @@ namespace SPTModManager.Services;
                 // Parent, query, anchor, absolute and external links are skipped. Only relative
                 // children of this listing are followed.
                 if (raw is "../" or "./" || raw.StartsWith('?') || raw.StartsWith('#') ||
-                    raw.StartsWith('/') || raw.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                    raw.StartsWith('/') || raw.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || raw.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     continue;
                 var decoded = Uri.UnescapeDataString(raw);
                 if (!seen.Add(decoded)) continue;
@@ -961,10 +960,10 @@ namespace SPTModManager.Services;
         }
 
         /// <summary>
-        /// Ticks are 100 ns, so multiplying by 100 gives nanoseconds. For example, 5 ticks gives
-        /// 500 ns.
+        /// Ticks are 100 ns, so multiplying the ticks since the Unix epoch by 100 gives nanoseconds.
+        /// For example, 5 ticks gives 500 ns.
         /// </summary>
-        private static LocalFileMetadata Metadata(string path){var i=new FileInfo(path);return new LocalFileMetadata{Size=i.Length,MtimeNs=i.LastWriteTimeUtc.Ticks*100L};}
+        private static LocalFileMetadata Metadata(string path){var i=new FileInfo(path);return new LocalFileMetadata{Size=i.Length,MtimeNs=(i.LastWriteTimeUtc-DateTime.UnixEpoch).Ticks*100L};}
         private static bool MetadataMatches(string path, LocalFileMetadata? cached){if(cached==null||!File.Exists(path))return false;var i=Metadata(path);return i.Size==cached.Size&&i.MtimeNs==cached.MtimeNs;}
         private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
         private static string? SafeLocalPath(string rel)
