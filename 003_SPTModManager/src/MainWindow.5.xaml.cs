@@ -678,7 +678,7 @@ public sealed partial class MainWindow : Window
     }
 
     private static string UpdateChannelDescriptionFor(string channel) =>
-        SelfUpdateService.NormalizeChannel(channel) == "Beta"
+        channel == "Beta"
             ? "Beta: offers the newest build, beta or stable. Beta builds are less tested."
             : "Stable: offers stable releases only.";
 }

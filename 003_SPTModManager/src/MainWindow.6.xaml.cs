@@ -606,8 +606,6 @@ public sealed partial class MainWindow : Window
         dialog.BorderThickness = new Thickness(0);
     }
 
-    private readonly SemaphoreSlim _dialogGate = new(1, 1);
-
     /// <summary>Only one ContentDialog may be open at a time, so these dialogs wait their turn.</summary>
     private async Task ShowDialogAsync(ContentDialog dialog)
     {

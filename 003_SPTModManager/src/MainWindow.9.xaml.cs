@@ -125,8 +125,8 @@ public sealed partial class MainWindow
             if (requireHeadless)
             {
                 _settings.Settings.ManagerMode = "server";
-                // Activation runs on a worker thread so the dialog loop stays responsive; the
-                // current player is not normalized because a headless server has none to adjust.
+                // Activation runs on a worker thread so the dialog loop stays responsive, and does
+                // not save the settings itself.
                 await Task.Run(() => _environments.Activate(kind, false));
             }
             UpdateEnvironmentUi();

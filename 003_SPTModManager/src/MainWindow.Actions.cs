@@ -106,8 +106,8 @@ public sealed partial class MainWindow
         _newInstallProgressWindow = progressWindow;
         string? bootstrapPromptMessage = null;
         List<(EvrivoEnvironmentKind Kind, string Root)>? bootstrapPromptTargets = null;
-        // Clearing the message after completion or cancel keeps the setup instructions from being
-        // reused after this window has closed.
+        // The one-time SPT setup instructions are shown when this window closes after a successful
+        // run. Clearing the message once the run has finished keeps them from being shown twice.
         progressWindow.Closed += (_, _) =>
         {
             if (bootstrapPromptMessage is not null)

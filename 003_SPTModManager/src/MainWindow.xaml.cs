@@ -28,6 +28,7 @@ public sealed partial class MainWindow : Window
     private readonly SptUpdateService _sptUpdate;
     private RuntimeStatusHost? _runtimeStatusHost;
     private readonly TrayService _tray;
+    private readonly SemaphoreSlim _dialogGate = new(1, 1);
     private readonly DispatcherQueueTimer _sptTimer;
     private readonly DispatcherQueueTimer _environmentPulseTimer;
     private readonly DispatcherQueueTimer _serverStatusTimer;

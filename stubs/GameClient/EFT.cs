@@ -1,6 +1,6 @@
 // Stand-in for the game's own assembly (Assembly-CSharp): the application with its session profile, the profile's info,
-// inventory and customization, the raid's GameWorld, the menu's PlayerBody, and the menu and inventory screens, which
-// live beside EFT.Profile because the plugin looks them up by name in its assembly.
+// inventory and customization, the raid's GameWorld, the menu's PlayerBody, and the menu screen, which lives beside
+// EFT.Profile because the plugin looks it up by name in its assembly.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -78,10 +78,6 @@ namespace EFT
 namespace EFT.UI
 {
     public sealed class MenuScreen : MonoBehaviour
-    {
-    }
-
-    public sealed class InventoryScreen : MonoBehaviour
     {
     }
 }

@@ -70,7 +70,6 @@ namespace UnityEngine
     {
         public readonly Transform transform;
         public int layer;
-        public bool activeSelf = true;
 
         public GameObject(string name)
         {
@@ -78,7 +77,7 @@ namespace UnityEngine
             transform = AddComponent<Transform>();
         }
 
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => true;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -98,7 +97,7 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
 
         public T[] GetComponentsInChildren<T>(bool includeInactive) where T : Component => All.OfType<T>()
-            .Where(c => c.transform.IsChildOf(transform) && (includeInactive || c.gameObject.activeInHierarchy))
+            .Where(c => c.transform.IsChildOf(transform))
             .ToArray();
     }
 
@@ -254,6 +253,6 @@ namespace UnityEngine
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
-        private static byte ToByte(float value) => (byte)Math.Round(Math.Max(0f, Math.Min(1f, value)) * 255f);
+        private static byte ToByte(float value) => (byte)Math.Round(Mathf.Clamp(value, 0f, 1f) * 255f);
     }
 }

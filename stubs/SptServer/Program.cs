@@ -16,8 +16,8 @@ var logDir = Directory.CreateDirectory(Path.Combine(spt, "user", "logs", "spt"))
 var logFile = Path.Combine(logDir, $"spt-{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log");
 void Log(string line)
 {
-    Console.WriteLine(line);
     File.AppendAllText(logFile, $"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {line}{Environment.NewLine}");
+    Console.WriteLine(line);
 }
 
 IEnumerable<JsonObject> All() => Directory.Exists(profiles)
@@ -35,8 +35,7 @@ bool Wipe(JsonObject profile, string? edition)
 {
     if (!editions.Contains(edition)) return false;
     profile["info"]!["edition"] = edition;
-    profile["info"]!["wipe"] = true;
-    profile["characters"] = new JsonObject { ["pmc"] = new JsonObject(), ["scav"] = new JsonObject() };
+    profile["characters"] = new JsonObject { ["pmc"] = new JsonObject() };
     Save(profile);
     return true;
 }
@@ -50,12 +49,7 @@ JsonObject Mini(JsonObject profile)
         ["nickname"] = (string?)pmc?["Nickname"] ?? "unknown",
         ["side"] = (string?)pmc?["Side"] ?? "unknown",
         ["currlvl"] = (int?)pmc?["Level"] ?? 0,
-        ["currexp"] = (long?)pmc?["Experience"] ?? 0,
-        ["prevexp"] = 0,
-        ["nextlvl"] = 0,
-        ["maxlvl"] = 79,
-        ["edition"] = (string?)profile["info"]!["edition"],
-        ["profileId"] = (string?)profile["info"]!["id"]
+        ["currexp"] = (long?)pmc?["Experience"] ?? 0
     };
 }
 
@@ -80,10 +74,7 @@ while (true)
     switch (req.Url!.AbsolutePath)
     {
         case "/launcher/server/connect":
-            result = new JsonObject { ["backendUrl"] = $"http://127.0.0.1:{port}", ["name"] = "SPT Server", ["editions"] = new JsonArray(editions.Select(e => (JsonNode?)e).ToArray()) };
-            break;
-        case "/launcher/profiles":
-            result = new JsonArray(All().Select(x => (JsonNode?)Mini(x)).ToArray());
+            result = new JsonObject { ["backendUrl"] = $"http://127.0.0.1:{port}", ["editions"] = new JsonArray(editions.Select(e => (JsonNode?)e).ToArray()) };
             break;
         case "/launcher/profile/login":
             var login = ByName(username);
@@ -91,7 +82,7 @@ while (true)
             result = (string?)login?["info"]!["id"] ?? "FAILED";
             break;
         case "/launcher/profile/register":
-            var profile = new JsonObject { ["info"] = new JsonObject { ["id"] = Guid.NewGuid().ToString("N")[..24], ["username"] = username, ["password"] = "" } };
+            var profile = new JsonObject { ["info"] = new JsonObject { ["id"] = Guid.NewGuid().ToString("N")[..24], ["username"] = username } };
             result = ByName(username) == null && !string.IsNullOrWhiteSpace(username) && Wipe(profile, (string?)body?["edition"]) ? "OK" : "FAILED";
             break;
         case "/launcher/profile/get":
@@ -101,11 +92,7 @@ while (true)
             result = session == null ? null : Mini(session);
             break;
         case "/launcher/profile/remove":
-            if (session != null)
-            {
-                File.Delete(PathOf(session));
-                Log($"[ws] player: {session["info"]!["username"]} ({session["info"]!["id"]}) has disconnected");
-            }
+            if (session != null) File.Delete(PathOf(session));
             result = session != null;
             break;
         case "/launcher/profile/change/wipe":

@@ -22,11 +22,11 @@ public sealed class EnvironmentTests
     }
 
     /// <summary>Main at the install root and Raid Season beside it, both configured, Raid Season active.</summary>
-    private static (SettingsService, EnvironmentService, string, string) Configured(TempInstall t)
+    private static (SettingsService, EnvironmentService, string, string) Configured(TempInstall install)
     {
         var (settings, environments) = Start();
-        var main = t.Spt(t.Root);
-        var raid = t.Spt(Path.Combine(t.Temp, "raid"));
+        var main = install.Spt(install.Root);
+        var raid = install.Spt(Path.Combine(install.Temp, "raid"));
         Assert.True(environments.TryConfigure(Main, main, out _));
         Assert.True(environments.TryConfigure(RaidSeason, raid, out _));
         Assert.True(environments.Activate(RaidSeason));
@@ -39,8 +39,8 @@ public sealed class EnvironmentTests
     [Fact]
     public void EnvironmentsConfiguredActivatedAndReadBack()
     {
-        using var t = new TempInstall();
-        var (_, environments, main, raid) = Configured(t);
+        using var install = new TempInstall();
+        var (_, environments, main, raid) = Configured(install);
         Assert.False(environments.TryConfigure(RaidSeason, main + "/", out var error));
         Assert.Contains("already assigned to SPT FIKA", error);
         AssertActive(raid, EnvironmentService.RaidSeasonId, EnvironmentService.RaidSeasonDatabaseRoot);
@@ -54,8 +54,8 @@ public sealed class EnvironmentTests
     [Fact]
     public void EnvironmentsReleasedByStopManagingDisconnectAndDisable()
     {
-        using var t = new TempInstall();
-        var (_, environments, main, raid) = Configured(t);
+        using var install = new TempInstall();
+        var (_, environments, main, raid) = Configured(install);
 
         // A server keeps its last environment; a stopped one keeps its marker, which refuses the folder to the other.
         Assert.True(environments.StopManagingServerEnvironment(Main, out _));
@@ -77,10 +77,10 @@ public sealed class EnvironmentTests
     [Fact]
     public void ProfileCardReadsWhatTheBridgeWrote()
     {
-        using var t = new TempInstall();
-        ProfileBridgeTests.Host(t.Spt(t.Root), "profile", "menu");
+        using var install = new TempInstall();
+        ProfileBridgeTests.Host(install.Spt(install.Root), "profile", "menu");
 
-        var card = ProfileSnapshotService.Read(t.Root);
+        var card = ProfileSnapshotService.Read(install.Root);
         var profile = card.Snapshot!.Profile!;
         Assert.True(card.Available);
         Assert.Equal(("Raven", 27, "Usec", (long?)523456), (profile.Nickname, profile.Level, profile.Side, profile.Roubles));
@@ -90,7 +90,7 @@ public sealed class EnvironmentTests
         {
             if (snapshot is null) File.Delete(card.SnapshotPath);
             else File.WriteAllText(card.SnapshotPath, snapshot);
-            var read = ProfileSnapshotService.Read(t.Root);
+            var read = ProfileSnapshotService.Read(install.Root);
             Assert.False(read.Available);
             Assert.NotEmpty(read.Problem);
         }
@@ -99,8 +99,8 @@ public sealed class EnvironmentTests
     [Fact]
     public async Task ProfileBridgeInstalledKeptAndRepaired()
     {
-        using var t = new TempInstall();
-        var (_, environments, _, _) = Configured(t);
+        using var install = new TempInstall();
+        var (_, environments, _, _) = Configured(install);
         var root = environments.Profile(Main).InstallPath;
 
         var installed = await ProfileBridgeCompanionService.EnsureAsync(root);
@@ -114,15 +114,15 @@ public sealed class EnvironmentTests
         Assert.Equal(ProfileBridgeEnsureAction.Updated, (await ProfileBridgeCompanionService.EnsureAsync(root)).Action);
         Assert.Equal(plugin, File.ReadAllBytes(installed.DestinationPath));
 
-        var missing = await ProfileBridgeCompanionService.EnsureAsync(Path.Combine(t.Temp, "gone"));
+        var missing = await ProfileBridgeCompanionService.EnsureAsync(Path.Combine(install.Temp, "gone"));
         Assert.Equal((false, ProfileBridgeEnsureAction.Failed), (missing.Success, missing.Action));
     }
 
     [Fact]
     public async Task FikaCoreMainKeepsAnyFileRaidSeasonOnlyTheEmbedded()
     {
-        using var t = new TempInstall();
-        var (_, environments, main, raid) = Configured(t);
+        using var install = new TempInstall();
+        var (_, environments, main, raid) = Configured(install);
         async Task<(bool, bool)> Ensure(EvrivoEnvironmentKind kind)
         {
             var result = await EmbeddedFikaCoreService.EnsurePresentAsync(kind, environments.Profile(kind).InstallPath);
@@ -134,8 +134,8 @@ public sealed class EnvironmentTests
         Assert.Equal("Fika.Core", AssemblyName.GetAssemblyName(Path.Combine(raid, FikaCore)).Name);
         var embedded = File.ReadAllBytes(Path.Combine(raid, FikaCore));
 
-        t.Write(Path.Combine(main, FikaCore), "other build");
-        t.Write(Path.Combine(raid, FikaCore), "other build");
+        install.Write(Path.Combine(main, FikaCore), "other build");
+        install.Write(Path.Combine(raid, FikaCore), "other build");
         Assert.Equal((true, false), await Ensure(Main));
         Assert.Equal("other build", File.ReadAllText(Path.Combine(main, FikaCore)));
         Assert.Equal((true, true), await Ensure(RaidSeason));
@@ -146,14 +146,14 @@ public sealed class EnvironmentTests
     [Fact]
     public void SettingsCopyCountsThenCopiesAndOverwrites()
     {
-        using var t = new TempInstall();
-        var (_, _, main, raid) = Configured(t);
+        using var install = new TempInstall();
+        var (_, _, main, raid) = Configured(install);
         var sptSettings = Path.Combine("SPT", "user", "sptSettings");
         Assert.False(SptSettingsTransferService.Inspect(main, raid).SourceAvailable);
-        t.Write(Path.Combine(main, sptSettings, "Game.ini"), "main");
-        t.Write(Path.Combine(main, sptSettings, "Control.ini"), "main");
-        t.Write(Path.Combine(raid, sptSettings, "Game.ini"), "raid");
-        t.Write(Path.Combine(raid, sptSettings, "Sound.ini"), "raid");
+        install.Write(Path.Combine(main, sptSettings, "Game.ini"), "main");
+        install.Write(Path.Combine(main, sptSettings, "Control.ini"), "main");
+        install.Write(Path.Combine(raid, sptSettings, "Game.ini"), "raid");
+        install.Write(Path.Combine(raid, sptSettings, "Sound.ini"), "raid");
 
         var inspection = SptSettingsTransferService.Inspect(main, raid);
         Assert.Equal((null, true, 2), (inspection.Error, inspection.SourceAvailable, inspection.DestinationFileCount));
@@ -167,15 +167,15 @@ public sealed class EnvironmentTests
     [Fact]
     public async Task DbBrowserListsFromIncludeIndexElseFromListing()
     {
-        using var t = new TempInstall();
-        var db = Path.Combine(t.Temp, "db");
+        using var install = new TempInstall();
+        var db = Path.Combine(install.Temp, "db");
         foreach (var file in new[] { "user/mods/mod10.zip", "user/mods/b/b.dll", "user/mods/mod2.zip", "BepInEx/plugins/x.dll" })
-            t.Write(Path.Combine(db, file));
+            install.Write(Path.Combine(db, file));
         Directory.CreateDirectory(Path.Combine(db, "user/mods/a"));
-        var index = t.Write(Path.Combine(db, "manifests", "db_include_index.json"),
+        var index = install.Write(Path.Combine(db, "manifests", "db_include_index.json"),
             """{"files":[{"name":"user/mods/mod10.zip"},{"name":"user/mods/b/b.dll"},{"name":"user/mods/mod2.zip"},{"name":"BepInEx/plugins/x.dll"}],"folders":["user/mods/a/"]}""");
         using var server = new StaticFileServer(db);
-        AppPaths.SetActiveEnvironment(t.Root, EnvironmentService.MainId, server.Url);
+        AppPaths.SetActiveEnvironment(install.Root, EnvironmentService.MainId, server.Url);
         DbEntry[] children = [new("a", "user/mods/a/", true), new("b", "user/mods/b/", true), new("mod2.zip", "user/mods/mod2.zip", false), new("mod10.zip", "user/mods/mod10.zip", false)];
 
         var browser = new DbBrowserService();

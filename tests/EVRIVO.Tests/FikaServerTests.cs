@@ -11,7 +11,7 @@ namespace EVRIVO.Tests;
 public sealed class FikaServerTests : IDisposable
 {
     private const string HeadlessId = "6650a1b2c3d4e5f601234567";
-    private readonly TempInstall _t = new();
+    private readonly TempInstall _install = new();
     private readonly SettingsService _settings = new();
     private readonly EnvironmentService _environments;
     private readonly List<string> _log = new();
@@ -20,20 +20,20 @@ public sealed class FikaServerTests : IDisposable
     public FikaServerTests()
     {
         _port = TempInstall.FreePort();
-        _t.Spt(_t.Root);
+        _install.Spt(_install.Root);
         foreach (var file in new[] { "BepInEx/plugins/Fika/Fika.Core.dll", "BepInEx/plugins/Fika/Fika.Headless.dll", "HeadlessConfig.json",
             "SPT/user/mods/fika-server/FikaServer.dll", "SPT/user/mods/fika-server/FikaShared.dll", "SPT/user/mods/fika-server/assets/configs/fika.jsonc" })
-            _t.Write(file);
-        _t.Write("SPT/SPT_Data/configs/http.json", $$"""{"ip":"127.0.0.1","port":{{_port}}}""");
+            _install.Write(file);
+        _install.Write("SPT/SPT_Data/configs/http.json", $$"""{"ip":"127.0.0.1","port":{{_port}}}""");
         Profile(HeadlessId, "headless_a1b2");
         Profile("6650a1b2c3d4e5f607654321", "Raven");
-        _t.Script("SPT/SPT.Server.exe", $"echo $$ >> \"$0.pid\"\nexec \"{Path.Combine(AppContext.BaseDirectory, "SPT.Server")}\" \"{_t.Root}\"");
-        _t.Script("FikaHeadlessManager.exe", "echo $$ >> \"$0.pid\"\nexec sleep 600");
+        _install.Script("SPT/SPT.Server.exe", $"echo $$ >> \"$0.pid\"\nexec \"{Path.Combine(AppContext.BaseDirectory, "SPT.Server")}\" \"{_install.Root}\"");
+        _install.Script("FikaHeadlessManager.exe", "echo $$ >> \"$0.pid\"\nexec sleep 600");
 
         _settings.Load();
         _settings.Settings.ManagerMode = "server";
         _environments = new EnvironmentService(_settings);
-        Assert.True(_environments.TryConfigureExplicitServerIdentity(EvrivoEnvironmentKind.Main, _t.Root, out _));
+        Assert.True(_environments.TryConfigureExplicitServerIdentity(EvrivoEnvironmentKind.Main, _install.Root, out _));
         FikaInstallationRoleService.Detect(_environments.ActiveProfile);
     }
 
@@ -42,27 +42,23 @@ public sealed class FikaServerTests : IDisposable
         KillAll();
         FikaInstallationRoleService.Detect(new EnvironmentProfileSettings());
         RuntimeStatusService.ClearOperation(EnvironmentService.MainId);
-        _t.Dispose();
+        _install.Dispose();
     }
 
     private void Profile(string id, string username)
-        => _t.Write($"SPT/user/profiles/{id}.json", $$"""{"info":{"id":"{{id}}","username":"{{username}}"} }""");
+        => _install.Write($"SPT/user/profiles/{id}.json", $$"""{"info":{"id":"{{id}}","username":"{{username}}"} }""");
 
     private void Verify() => Assert.True(FikaInstallationRoleService.RegisterProfile(_environments.ActiveProfile, HeadlessId, out _));
 
     /// <summary>Ids the program's starts recorded; waits up to 3 s for the count expected, as a start returns at once.</summary>
     private int[] Pids(string exe, int expected = 0)
     {
-        var file = Path.Combine(_t.Root, exe + ".pid");
+        var file = Path.Combine(_install.Root, exe + ".pid");
         for (var i = 0; i < 30 && (File.Exists(file) ? File.ReadAllLines(file).Length : 0) < expected; i++) Thread.Sleep(100);
         return File.Exists(file) ? File.ReadAllLines(file).Select(int.Parse).ToArray() : [];
     }
 
-    private void KillAll()
-    {
-        foreach (var pid in Pids("SPT/SPT.Server.exe").Concat(Pids("FikaHeadlessManager.exe")))
-            try { using var process = Process.GetProcessById(pid); process.Kill(true); process.WaitForExit(5_000); } catch { }
-    }
+    private void KillAll() => TempInstall.Kill(Pids("SPT/SPT.Server.exe").Concat(Pids("FikaHeadlessManager.exe")));
 
     private bool PortAnswers()
     {
@@ -93,7 +89,7 @@ public sealed class FikaServerTests : IDisposable
 
         // A server that exits before its port opens: the headless manager is never started.
         Verify();
-        _t.Script("SPT/SPT.Server.exe", "echo $$ >> \"$0.pid\"\nexit 1");
+        _install.Script("SPT/SPT.Server.exe", "echo $$ >> \"$0.pid\"\nexit 1");
         Assert.False(await FikaServerRuntimeService.StartStackAsync(_log.Add));
         Assert.Single(Pids("SPT/SPT.Server.exe"));
         Assert.Empty(Pids("FikaHeadlessManager.exe", 1));
@@ -103,9 +99,9 @@ public sealed class FikaServerTests : IDisposable
     [Fact]
     public void ConnectedPlayersComeFromNewestServerLog()
     {
-        var old = _t.Write("SPT/user/logs/spt/spt-2024-01-01_10-00-00.log", "[ws] player: Ghost (1) has connected\n");
+        var old = _install.Write("SPT/user/logs/spt/spt-2024-01-01_10-00-00.log", "[ws] player: Ghost (1) has connected\n");
         File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddHours(-1));
-        _t.Write("SPT/user/logs/spt/spt-2023-12-31_10-00-00.log", string.Join("\n",
+        _install.Write("SPT/user/logs/spt/spt-2023-12-31_10-00-00.log", string.Join("\n",
             "[ws] player: Raven (6650a1b2c3d4e5f607654321) has connected",
             "[ws] player: headless_a1b2 (6650a1b2c3d4e5f601234567) has connected",
             "[ws] player: Amy (3) has connected",
@@ -119,10 +115,10 @@ public sealed class FikaServerTests : IDisposable
     public async Task PostUpdatePolicyAfterServerModSync()
     {
         Verify();
-        var db = Directory.CreateDirectory(Path.Combine(_t.Temp, "db", "manifests")).Parent!.FullName;
+        var db = Directory.CreateDirectory(Path.Combine(_install.Temp, "db", "manifests")).Parent!.FullName;
         using var server = new StaticFileServer(db);
         File.WriteAllText(Path.Combine(db, "mod.txt"), "new");
-        AppPaths.SetActiveEnvironment(_t.Root, EnvironmentService.MainId, server.Url);
+        AppPaths.SetActiveEnvironment(_install.Root, EnvironmentService.MainId, server.Url);
         var watcher = new ModWatcherService(_settings, _log.Add);
         watcher.InitializeSession();
         var sync = new ModSyncService(_settings, watcher);
@@ -135,7 +131,7 @@ public sealed class FikaServerTests : IDisposable
             File.WriteAllText(Path.Combine(db, "manifests", "server_mods_manifest.json"),
                 $$"""{"files":[{"name":"SPT/user/mods/fika-server/{{policy}}.txt","hash":"","url":"{{server.Url}}mod.txt"}]}""");
             await sync.StartAsync(false);
-            Assert.True(File.Exists(Path.Combine(_t.Root, $"SPT/user/mods/fika-server/{policy}.txt")));
+            Assert.True(File.Exists(Path.Combine(_install.Root, $"SPT/user/mods/fika-server/{policy}.txt")));
         }
 
         // The stack was stopped before the sync: restore-previous and leave-stopped leave it stopped.
@@ -162,12 +158,12 @@ public sealed class FikaServerTests : IDisposable
     public void SptHttpPortIsReadOncePerInstall()
     {
         Assert.Equal(_port, FikaServerConfigService.GetCachedSptHttpPort());
-        _t.Write("SPT/SPT_Data/configs/http.json", """{"ip":"127.0.0.1","port":7001}""");
-        Assert.Equal(_port, FikaServerConfigService.GetCachedSptHttpPort(_t.Root));
-        FikaServerConfigService.InitializeSptHttpPort(_t.Root, _log.Add);
+        _install.Write("SPT/SPT_Data/configs/http.json", """{"ip":"127.0.0.1","port":7001}""");
+        Assert.Equal(_port, FikaServerConfigService.GetCachedSptHttpPort(_install.Root));
+        FikaServerConfigService.InitializeSptHttpPort(_install.Root, _log.Add);
         Assert.Equal(7001, FikaServerConfigService.GetCachedSptHttpPort());
 
-        Assert.Equal(6969, FikaServerConfigService.GetCachedSptHttpPort(Path.Combine(_t.Temp, "other"), _log.Add));
+        Assert.Equal(6969, FikaServerConfigService.GetCachedSptHttpPort(Path.Combine(_install.Temp, "other"), _log.Add));
         Assert.Single(_log);
     }
 
@@ -190,17 +186,17 @@ public sealed class FikaServerTests : IDisposable
         var reloaded = new SettingsService();
         reloaded.Load();
         Assert.Equal(FikaInstallationRole.HeadlessVerified, FikaInstallationRoleService.Detect(reloaded.Settings.MainEnvironment).Role);
-        File.Delete(Path.Combine(_t.Root, $"SPT/user/profiles/{HeadlessId}.json"));
+        File.Delete(Path.Combine(_install.Root, $"SPT/user/profiles/{HeadlessId}.json"));
         Assert.Equal(FikaInstallationRole.HeadlessUnverified, FikaInstallationRoleService.Detect(reloaded.Settings.MainEnvironment).Role);
 
         FikaInstallationRoleService.Reset(_environments.ActiveProfile);
         Assert.False(AppPaths.IsServerMode);
         Assert.Equal("", _environments.ActiveProfile.FikaHeadlessProfileId);
 
-        File.Delete(Path.Combine(_t.Root, "HeadlessConfig.json"));
+        File.Delete(Path.Combine(_install.Root, "HeadlessConfig.json"));
         Assert.Contains("HeadlessConfig.json", FikaInstallationRoleService.Detect(_environments.ActiveProfile).Message);
         Assert.Equal(FikaInstallationRole.HeadlessConfigurationError, FikaInstallationRoleService.Current.Role);
-        File.Delete(Path.Combine(_t.Root, "BepInEx/plugins/Fika/Fika.Headless.dll"));
+        File.Delete(Path.Combine(_install.Root, "BepInEx/plugins/Fika/Fika.Headless.dll"));
         Assert.Equal(FikaInstallationRole.Client, FikaInstallationRoleService.Detect(_environments.ActiveProfile).Role);
     }
 
@@ -213,7 +209,7 @@ public sealed class FikaServerTests : IDisposable
         Assert.Equal(RuntimeDisplayStates.Unknown, local.RaidSeason.Server);
 
         // The client reads the server of the launcher config and asks its port + 1, where the host listens.
-        _t.Write("SPT/user/launcher/config.json", $$"""{"Server":{"Url":"http://127.0.0.1:{{_port}}"} }""");
+        _install.Write("SPT/user/launcher/config.json", $$"""{"Server":{"Url":"http://127.0.0.1:{{_port}}"} }""");
         var client = new RuntimeStatusClientService();
         using (var host = new RuntimeStatusHost(_settings, _log.Add))
         {

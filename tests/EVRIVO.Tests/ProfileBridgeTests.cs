@@ -10,9 +10,9 @@ namespace EVRIVO.Tests;
 /// </summary>
 public sealed class ProfileBridgeTests : IDisposable
 {
-    private readonly TempInstall _t = new();
+    private readonly TempInstall _install = new();
 
-    public void Dispose() => _t.Dispose();
+    public void Dispose() => _install.Dispose();
 
     [Fact]
     public void StatusWaitsForProfileThenSnapshotCarriesIt()
@@ -53,20 +53,20 @@ public sealed class ProfileBridgeTests : IDisposable
     [Fact]
     public void HeadlessFikaInstallationDisablesBridge()
     {
-        _t.Write("BepInEx/plugins/Fika/Fika.Headless.dll", "");
+        _install.Write("BepInEx/plugins/Fika/Fika.Headless.dll", "");
 
         RunHost();
 
-        Assert.False(Directory.Exists(Path.Combine(_t.Root, ".evrivo")));
+        Assert.False(Directory.Exists(Path.Combine(_install.Root, ".evrivo")));
     }
 
-    private string Output(string name) => Path.Combine(_t.Root, ".evrivo", "profile-bridge", name);
+    private string Output(string name) => Path.Combine(_install.Root, ".evrivo", "profile-bridge", name);
 
     private JsonElement Read(string name) => JsonDocument.Parse(File.ReadAllText(Output(name))).RootElement;
 
     private long Experience() => Read("profile-snapshot.json").GetProperty("profile").GetProperty("experience").GetInt64();
 
-    private void RunHost(params string[] steps) => Host(_t.Root, steps);
+    private void RunHost(params string[] steps) => Host(_install.Root, steps);
 
     /// <summary>Runs the host example with <paramref name="game"/> as game folder through the given steps.</summary>
     internal static void Host(string game, params string[] steps)

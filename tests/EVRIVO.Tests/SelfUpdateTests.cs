@@ -16,7 +16,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void Evaluate_OffersWhatTheChannelAllowsToThisBetaBuild()
+    public void EvaluateOffersWhatTheChannelAllowsToThisBetaBuild()
     {
         var service = new SelfUpdateService();
         UpdateDecision Evaluate(string version, string channel) => service.Evaluate(new ChannelManifest { Version = version }, channel);
@@ -29,7 +29,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public async Task DownloadAndStage_RefusesAForeignOrMalformedManifestBeforeDownloading()
+    public async Task DownloadAndStageRefusesAForeignOrMalformedManifestBeforeDownloading()
     {
         using var install = new TempInstall();
         var service = new SelfUpdateService();
@@ -43,7 +43,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void EnsureUpdateHelper_WritesTheEmbeddedHelperAndRewritesItOnlyWhenItDiffers()
+    public void EnsureUpdateHelperWritesTheEmbeddedHelperAndRewritesItOnlyWhenItDiffers()
     {
         using var install = new TempInstall();
         var built = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "EVRIVO.UpdateHelper.dll"));
@@ -62,7 +62,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void ReleaseNotes_SavedForThisVersionAreReadBackInsteadOfTheEmbeddedOnes()
+    public void ReleaseNotesSavedForThisVersionAreReadBackInsteadOfTheEmbeddedOnes()
     {
         using var install = new TempInstall();
         AppPaths.Ensure();
@@ -77,7 +77,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void CleanupRollbackArtifacts_RemovesThemOnlyOnceTheCanonicalExecutableRuns()
+    public void CleanupRollbackArtifactsRemovesThemOnlyOnceTheCanonicalExecutableRuns()
     {
         using var install = new TempInstall();
         var exe = install.Write("SPT Mod Manager.exe");
@@ -90,7 +90,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void NameNormalization_HandsOffAVersionedFileNameOnly()
+    public void NameNormalizationHandsOffAVersionedFileNameOnly()
     {
         using var install = new TempInstall();
         var canonical = install.Write("SPT Mod Manager.exe", "build");
@@ -108,7 +108,7 @@ public sealed class SelfUpdateTests
     }
 
     [Fact]
-    public void SingleInstance_SecondIsNotPrimaryWhileTheFirstHoldsTheName()
+    public void SingleInstanceSecondIsNotPrimaryWhileTheFirstHoldsTheName()
     {
         var name = "SPT Mod Manager " + Guid.NewGuid().ToString("N");
         using (var first = new SingleInstanceService(name))

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace EVRIVO.Tests;
@@ -18,10 +17,13 @@ public sealed class SptServerFixture : IDisposable
         Install.Write("SPT/SPT_Data/configs/http.json", $"{{\"port\": {port}}}");
         Install.Write("SPT/user/launcher/config.json", $"{{\"Server\": {{\"Url\": \"{Url}\"}}, \"Keep\": 1}}");
         File.WriteAllBytes(Install.Write("SPT/SPT_Data/images/launcher/bg.png"), [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 1]);
-        _server = Process.Start(Path.Combine(AppContext.BaseDirectory, "SPT.Server"), [Install.Root]);
-        for (var i = 0; ; i++)
-            try { new TcpClient("127.0.0.1", port).Dispose(); break; }
-            catch when (i < 200) { Thread.Sleep(50); }
+        // The fixture waits for the stand-in's start line instead of probing the port: a connection that arrives while
+        // HttpListener.Start runs can crash it.
+        var started = new ManualResetEventSlim();
+        _server = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SPT.Server"), [Install.Root]) { RedirectStandardOutput = true })!;
+        _server.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("Server is running") == true) started.Set(); };
+        _server.BeginOutputReadLine();
+        Assert.True(started.Wait(10_000), "The SPT server stand-in did not start.");
     }
 
     public TempInstall Install { get; } = new();

@@ -32,14 +32,14 @@ public sealed class SptUpdateTests
     }
 
     [Fact]
-    public void VersionsMatch_IgnoresMissingTrailingParts()
+    public void VersionsMatchNamesIgnoringCaseAndNeverMatchesBlank()
     {
         Assert.True(SptUpdateService.VersionsMatch("Nightly", "nightly"));
         Assert.False(SptUpdateService.VersionsMatch(" ", " "));
     }
 
     [Fact]
-    public async Task UpdateToVersion_InstallsTheArchiveIntoTheActiveInstall()
+    public async Task UpdateToVersionInstallsTheArchiveIntoTheActiveInstall()
     {
         using var install = new TempInstall();
         var folder = Directory.CreateDirectory(Path.Combine(install.Temp, "feed")).FullName;
@@ -62,7 +62,7 @@ public sealed class SptUpdateTests
     }
 
     [Fact]
-    public async Task UpdateToVersion_RefusesWhatItCannotInstallAsAsked()
+    public async Task UpdateToVersionRefusesWhatItCannotInstallAsAsked()
     {
         using var install = new TempInstall();
         var folder = Directory.CreateDirectory(Path.Combine(install.Temp, "feed")).FullName;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -39,7 +40,8 @@ public sealed class TempInstall : IDisposable
     public string Script(string relativePath, string body)
     {
         var path = Write(relativePath, "#!/bin/sh\n" + body + "\n");
-        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         return path;
     }
 
@@ -66,6 +68,13 @@ public sealed class TempInstall : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
+    }
+
+    /// <summary>Kills each process a test started, with its children.</summary>
+    public static void Kill(IEnumerable<int> pids)
+    {
+        foreach (var pid in pids)
+            try { using var process = Process.GetProcessById(pid); process.Kill(true); process.WaitForExit(5_000); } catch { }
     }
 }
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
 
 namespace EVRIVO.Tests;
 
@@ -8,24 +7,23 @@ namespace EVRIVO.Tests;
 /// </summary>
 public sealed class UpdateHelperTests : IDisposable
 {
-    private readonly TempInstall _t = new();
+    private readonly TempInstall _install = new();
     private readonly List<int> _started = new();
 
     public void Dispose()
     {
-        foreach (var pid in _started)
-            try { Process.GetProcessById(pid).Kill(); } catch { }
-        _t.Dispose();
+        TempInstall.Kill(_started);
+        _install.Dispose();
     }
 
     [Fact]
-    public void ReplaceMovesStagedBuildInKeepsRollbackAndRestarts()
+    public async Task ReplaceMovesStagedBuildInKeepsRollbackAndRestarts()
     {
         var target = Script("SPT Mod Manager.exe", "old", stays: true);
         var staged = Script("staged.exe", "new", stays: true);
         var stagedBytes = File.ReadAllBytes(staged);
 
-        var code = RunHelper("replace", staged, target, Sha256(staged));
+        var code = RunHelper("replace", staged, target, await HashService.Sha256Async(staged));
 
         Assert.Equal(0, code);
         Assert.False(File.Exists(staged));
@@ -35,31 +33,31 @@ public sealed class UpdateHelperTests : IDisposable
     }
 
     [Fact]
-    public void NormalizeRemovesIdenticalVersionedCopyAndRefusesDifferentOne()
+    public async Task NormalizeRemovesIdenticalVersionedCopyAndRefusesDifferentOne()
     {
         var canonical = Script("SPT Mod Manager.exe", "canonical", stays: true);
-        var versioned = Path.Combine(_t.Root, "SPT Mod Manager 1.2.0.exe");
+        var versioned = Path.Combine(_install.Root, "SPT Mod Manager 1.2.0.exe");
         File.Copy(canonical, versioned);
 
-        Assert.Equal(0, RunHelper("normalize", versioned, canonical, Sha256(versioned)));
+        Assert.Equal(0, RunHelper("normalize", versioned, canonical, await HashService.Sha256Async(versioned)));
         Assert.False(File.Exists(versioned));
         Assert.Equal("canonical", WaitForMarker());
 
         var different = Script("SPT Mod Manager 1.3.0.exe", "different", stays: true);
         var canonicalBytes = File.ReadAllBytes(canonical);
-        Assert.Equal(1, RunHelper("normalize", different, canonical, Sha256(different)));
+        Assert.Equal(1, RunHelper("normalize", different, canonical, await HashService.Sha256Async(different)));
         Assert.True(File.Exists(different));
         Assert.Equal(canonicalBytes, File.ReadAllBytes(canonical));
     }
 
     [Fact]
-    public void ReplacementThatExitsAtOnceIsRolledBack()
+    public async Task ReplacementThatExitsAtOnceIsRolledBack()
     {
         var target = Script("SPT Mod Manager.exe", "previous", stays: true);
         var previousBytes = File.ReadAllBytes(target);
         var staged = Script("staged.exe", "broken", stays: false);
 
-        Assert.Equal(1, RunHelper("replace", staged, target, Sha256(staged)));
+        Assert.Equal(1, RunHelper("replace", staged, target, await HashService.Sha256Async(staged)));
         Assert.Equal(previousBytes, File.ReadAllBytes(target));
         Assert.Equal("previous", WaitForMarker());
     }
@@ -77,11 +75,11 @@ public sealed class UpdateHelperTests : IDisposable
         Assert.False(File.Exists(target + ".rollback"));
     }
 
-    private string Marker => Path.Combine(_t.Root, "restarted.txt");
+    private string Marker => Path.Combine(_install.Root, "restarted.txt");
 
     /// <summary>A program to restart: it records its name and pid, then stays alive or exits at once.</summary>
     private string Script(string name, string label, bool stays)
-        => _t.Script(name, $"echo \"{label} $$\" > '{Marker}'\n" + (stays ? "exec sleep 60" : "exit 3"));
+        => _install.Script(name, $"echo \"{label} $$\" > '{Marker}'\n" + (stays ? "exec sleep 60" : "exit 3"));
 
     private string WaitForMarker()
     {
@@ -101,13 +99,11 @@ public sealed class UpdateHelperTests : IDisposable
             {
                 "--mode", mode, "--wait-pid", exited.Id.ToString(), "--source", source, "--target", target,
                 "--restart", target, "--sha256", sha256, "--replace-existing", "false",
-                "--log", Path.Combine(_t.Root, "logs", "update.log")
+                "--log", Path.Combine(_install.Root, "logs", "update.log")
             },
         };
         using var helper = Process.Start(info)!;
         Assert.True(helper.WaitForExit(30000));
         return helper.ExitCode;
     }
-
-    private static string Sha256(string path) => Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path)));
 }

@@ -17,6 +17,14 @@ public sealed class ProfileSnapshotData
     [JsonPropertyName("customization")] public Dictionary<string, string>? Customization { get; set; }
 }
 
+/// <summary>
+/// The Profile Bridge's profile-snapshot.json; only the profile is read.
+/// </summary>
+public sealed class ProfileSnapshotEnvelope
+{
+    [JsonPropertyName("profile")] public ProfileSnapshotData? Profile { get; set; }
+}
+
 public sealed record ProfileSnapshotReadResult(
     bool Available,
     ProfileSnapshotEnvelope? Snapshot,
@@ -30,6 +38,12 @@ public sealed class RuntimeStatusEnvelope
     [JsonPropertyName("generatedAtUtc")] public DateTime GeneratedAtUtc { get; set; } = DateTime.UtcNow;
     [JsonPropertyName("main")] public EnvironmentRuntimeStatus Main { get; set; } = new();
     [JsonPropertyName("raidSeason")] public EnvironmentRuntimeStatus RaidSeason { get; set; } = new();
+}
+
+public sealed class EnvironmentRuntimeStatus
+{
+    [JsonPropertyName("server")] public string Server { get; set; } = RuntimeDisplayStates.Unknown;
+    [JsonPropertyName("headless")] public string Headless { get; set; } = RuntimeDisplayStates.Unknown;
 }
 
 /// <summary>

@@ -985,7 +985,7 @@ namespace SPTModManager.Services;
         }
         private static string Normalize(string s)=>CleanRel(s).ToLowerInvariant();
         private static string CleanRel(string s)=> (s??"").Replace('\\','/').Trim().TrimStart('/');
-        private static bool IsUnderAny(string rel, IEnumerable<string> prefixes)=>prefixes.Select(x=>Normalize(x).TrimEnd('/')).Where(x=>x.Length>0).Any(x=>rel.Equals(x,StringComparison.OrdinalIgnoreCase)||rel.StartsWith(x+"/",StringComparison.OrdinalIgnoreCase));
+        internal static bool IsUnderAny(string rel, IEnumerable<string> prefixes)=>prefixes.Select(x=>Normalize(x).TrimEnd('/')).Where(x=>x.Length>0).Any(x=>rel.Equals(x,StringComparison.OrdinalIgnoreCase)||rel.StartsWith(x+"/",StringComparison.OrdinalIgnoreCase));
         public static string BuildDbUrl(string rel)
         {
             var clean = CleanRel(rel);

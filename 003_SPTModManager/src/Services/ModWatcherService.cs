@@ -120,8 +120,7 @@ public sealed class ModWatcherService : IDisposable
 
     /// <summary>A dirty folder stands for every remote file under it.</summary>
     public IEnumerable<string> RemoteKeysForDirtyPaths(Dictionary<string, long> dirtyPaths, Dictionary<string, ModRemoteEntry> remote)
-        => remote.Keys.Where(key => dirtyPaths.Keys.Any(path => key.Equals(path, StringComparison.OrdinalIgnoreCase) ||
-            key.StartsWith(path + "/", StringComparison.OrdinalIgnoreCase))).ToList();
+        => remote.Keys.Where(key => ModSyncService.IsUnderAny(key, dirtyPaths.Keys)).ToList();
 
     /// <summary>Entries marked again after the snapshot stay dirty.</summary>
     public void CompleteSync(WatcherSnapshot before, bool success)

@@ -10,7 +10,7 @@ namespace SPTModManager.Services;
 /// </summary>
 public sealed class TrayService : IDisposable
 {
-    private const int WmApp = 0x8001, WmLButtonUp = 0x0202, WmRButtonUp = 0x0205, NimAdd = 0, NimDelete = 2;
+    private const int WmTrayCallback = 0x8001, WmLButtonUp = 0x0202, WmRButtonUp = 0x0205, NimAdd = 0, NimDelete = 2;
     private const int CmdShow = 1, CmdCheckUpdates = 2, CmdVerify = 3, CmdExit = 4;
     private readonly DispatcherQueue _queue;
     private readonly WndProc _wndProc;
@@ -42,7 +42,7 @@ public sealed class TrayService : IDisposable
         _icon = iconPath is null ? 0 : LoadImage(0, iconPath, 1, 0, 0, 0x10 | 0x40); // IMAGE_ICON, LR_LOADFROMFILE | LR_DEFAULTSIZE
         var data = IconData();
         data.uFlags = 0x1 | 0x2 | 0x4; // NIF_MESSAGE | NIF_ICON | NIF_TIP
-        data.uCallbackMessage = WmApp;
+        data.uCallbackMessage = WmTrayCallback;
         data.hIcon = _icon;
         data.szTip = AppIdentity.ProductName;
         Shell_NotifyIcon(NimAdd, ref data);
@@ -53,7 +53,7 @@ public sealed class TrayService : IDisposable
 
     private nint OnMessage(nint hwnd, int msg, nint wParam, nint lParam)
     {
-        if (msg != WmApp)
+        if (msg != WmTrayCallback)
             return DefWindowProc(hwnd, msg, wParam, lParam);
         if ((int)lParam == WmLButtonUp)
             Raise(CmdShow);
