@@ -12,11 +12,11 @@ using EFT.UI;
 using EVRIVO.ProfileBridge;
 using UnityEngine;
 
-var own = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
-if (args.Length > 0 && Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[0])) != own)
+var hostFolder = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
+if (args.Length > 0 && Path.TrimEndingDirectorySeparator(Path.GetFullPath(args[0])) != hostFolder)
 {
     var folder = Directory.CreateDirectory(args[0]).FullName;
-    foreach (var file in Directory.GetFiles(own))
+    foreach (var file in Directory.GetFiles(hostFolder))
         File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
     using var game = Process.Start(Path.Combine(folder, Path.GetFileName(Environment.ProcessPath!)), args.Skip(1).Prepend(folder));
     game.WaitForExit();
@@ -78,7 +78,7 @@ foreach (var step in steps)
     Frames(3f);
 }
 
-var output = Path.Combine(own, ".evrivo", "profile-bridge");
+var output = Path.Combine(hostFolder, ".evrivo", "profile-bridge");
 foreach (var file in Directory.Exists(output) ? Directory.GetFiles(output) : [])
     Console.WriteLine($"written: {file}");
 return 0;

@@ -253,10 +253,10 @@ namespace EVRIVO.ProfileBridge
                     return;
                 }
 
-                var profile = BuildSnapshot(app.Session.Profile);
+                var snapshot = BuildSnapshot(app.Session.Profile);
                 // Compact JSON of the snapshot alone is the change marker; it carries no
                 // timestamp, so identical profiles compare equal.
-                var stableJson = JsonConvert.SerializeObject(profile);
+                var stableJson = JsonConvert.SerializeObject(snapshot);
                 var changed = !string.Equals(_lastStableProfileJson, stableJson, StringComparison.Ordinal);
                 // With _lastWriteUtc starting at DateTime.MinValue the first publish is always
                 // due; after that an unchanged profile is still rewritten every 30 seconds so
@@ -277,7 +277,7 @@ namespace EVRIVO.ProfileBridge
                     Source = "eft-runtime",
                     IsSnapshot = true,
                     GeneratedAtUtc = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture),
-                    Profile = profile
+                    Profile = snapshot
                 };
 
                 var envelopeJson = JsonConvert.SerializeObject(envelope, Formatting.Indented);
@@ -404,7 +404,7 @@ namespace EVRIVO.ProfileBridge
                     return false;
                 }
 
-                if (!TryFindMenuPlayerBody(out var playerBody, out var playerRenderers, out var playerBounds))
+                if (!TryFindMenuPlayerBody(out _, out var playerRenderers, out var playerBounds))
                 {
                     Logger.LogDebug($"Transparent PMC portrait pass at {stabilizationSeconds:0}s: active menu PlayerBody was not found yet.");
                     return false;
@@ -715,32 +715,31 @@ namespace EVRIVO.ProfileBridge
             var lowerScanBound = Mathf.Clamp(Mathf.RoundToInt(maxY - desiredHeight), 0, textureHeight - 1);
             var upperScanBound = Mathf.Clamp(maxY, 0, textureHeight - 1);
 
-            // Despite its name this holds a width: the full silhouette width by default, replaced
-            // by the width within the upper scan band when one is found.
-            var shoulderMinX = maxX - minX + 1f;
-            if (TryGetAlphaBoundsInRegion(texture, lowerScanBound, upperScanBound, out var shoulderMinX0, out _, out var shoulderMaxX0, out _))
+            // The full silhouette width by default, replaced by the width within the upper scan
+            // band when one is found.
+            var shoulderWidth = maxX - minX + 1f;
+            if (TryGetAlphaBoundsInRegion(texture, lowerScanBound, upperScanBound, out var shoulderMinX, out _, out var shoulderMaxX, out _))
             {
-                shoulderMinX = Mathf.Max(1f, shoulderMaxX0 - shoulderMinX0 + 1f);
-                minX = shoulderMinX0;
-                maxX = shoulderMaxX0;
+                shoulderWidth = Mathf.Max(1f, shoulderMaxX - shoulderMinX + 1f);
+                minX = shoulderMinX;
+                maxX = shoulderMaxX;
             }
 
             // The square crop is the larger of 108% of the upper-body height and 112% of that
             // width, clamped between 64 and the shorter texture side.
-            var cropSize = Mathf.Max(desiredHeight * 1.08f, shoulderMinX * 1.12f);
+            var cropSize = Mathf.Max(desiredHeight * 1.08f, shoulderWidth * 1.12f);
             cropSize = Mathf.Clamp(cropSize, 64f, Mathf.Min(textureWidth, textureHeight));
 
             var centerX = (minX + maxX) * 0.5f;
             // The top edge sits 2.5% of the person height above the head, capped at the texture
-            // top; the two half-size subtractions put the square's bottom a full cropSize below
-            // that.
-            var cropBottom = Mathf.Min(textureHeight - 1f, maxY + personHeight * 0.025f) - cropSize * 0.5f;
+            // top; the centre lies half a cropSize below that.
+            var centerY = Mathf.Min(textureHeight - 1f, maxY + personHeight * 0.025f) - cropSize * 0.5f;
 
             var size = Mathf.RoundToInt(cropSize);
             // Clamping keeps the square inside the texture; when the square is wider than the
             // texture the origin is pinned to 0.
             var x = Mathf.RoundToInt(Mathf.Clamp(centerX - size * 0.5f, 0f, Mathf.Max(0f, textureWidth - size)));
-            var y = Mathf.RoundToInt(Mathf.Clamp(cropBottom - size * 0.5f, 0f, Mathf.Max(0f, textureHeight - size)));
+            var y = Mathf.RoundToInt(Mathf.Clamp(centerY - size * 0.5f, 0f, Mathf.Max(0f, textureHeight - size)));
             return new RectInt(x, y, size, size);
         }
 
@@ -959,10 +958,10 @@ namespace EVRIVO.ProfileBridge
                     continue;
                 }
 
-                var centeredness = Mathf.Abs(viewport.x - 0.5f) + Mathf.Abs(viewport.y - 0.5f); // lower is better
+                var centerOffset = Mathf.Abs(viewport.x - 0.5f) + Mathf.Abs(viewport.y - 0.5f);
                 // Perfect centring scores 100; each viewport unit of offset in x or y costs 50.
                 // Depth adds only a small tie-breaker.
-                var score = 100f - centeredness * 50f;
+                var score = 100f - centerOffset * 50f;
                 score += camera.depth * 0.01f;
 
                 // Slight preference for the main camera.
