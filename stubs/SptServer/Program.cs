@@ -9,8 +9,8 @@ using System.Text.Json.Nodes;
 var install = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, ".."));
 var spt = Path.Combine(install, "SPT");
 var profiles = Path.Combine(spt, "user", "profiles");
-var http = Path.Combine(spt, "SPT_Data", "configs", "http.json");
-var port = File.Exists(http) && JsonNode.Parse(File.ReadAllText(http))?["port"] is JsonNode p ? (int)p : 6969;
+var httpConfig = Path.Combine(spt, "SPT_Data", "configs", "http.json");
+var port = File.Exists(httpConfig) && JsonNode.Parse(File.ReadAllText(httpConfig))?["port"] is JsonNode p ? (int)p : 6969;
 string[] editions = ["Standard", "Left Behind", "Prepare To Escape", "Edge Of Darkness", "Unheard"];
 var logDir = Directory.CreateDirectory(Path.Combine(spt, "user", "logs", "spt")).FullName;
 var logFile = Path.Combine(logDir, $"spt-{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.log");
@@ -40,7 +40,7 @@ bool Wipe(JsonObject profile, string? edition)
     return true;
 }
 // The launcher's view of a profile; pmc.Info is filled by the game once the character exists.
-JsonObject Mini(JsonObject profile)
+JsonObject MiniProfile(JsonObject profile)
 {
     var pmc = profile["characters"]?["pmc"]?["Info"];
     return new JsonObject
@@ -89,7 +89,7 @@ while (true)
             result = session?["info"]?.DeepClone();
             break;
         case "/launcher/profile/info":
-            result = session == null ? null : Mini(session);
+            result = session == null ? null : MiniProfile(session);
             break;
         case "/launcher/profile/remove":
             if (session != null) File.Delete(PathOf(session));

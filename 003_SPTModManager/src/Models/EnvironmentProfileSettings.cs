@@ -32,7 +32,7 @@ public sealed class EnvironmentProfileSettings
     public List<string> DbExcludePrefixes { get; set; } = [];
 
     [JsonPropertyName("server_post_update_policy")]
-    public string ServerPostUpdatePolicy { get; set; } = "restore-previous";
+    public string ServerPostUpdatePolicy { get; set; } = ServerPostUpdatePolicies.RestorePrevious;
 
     /// <summary>
     /// Call after loading: blank or unresolvable install paths clear Configured, and null

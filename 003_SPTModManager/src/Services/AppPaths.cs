@@ -5,7 +5,7 @@ namespace SPTModManager.Services;
 public static class AppPaths
 {
     private static string _activeInstallRoot = "";
-    private static string _activeEnvironmentId = "main";
+    private static string _activeEnvironmentId = EnvironmentService.MainId;
     private static string _activeDatabaseRoot = "https://files.modsync.example/downloads/FikaSPT4_DB/";
 
     public static string ExecutablePath
@@ -50,7 +50,7 @@ public static class AppPaths
     {
         _activeInstallRoot = SptInstallationValidator.Normalize(installRoot);
         _activeEnvironmentId = string.IsNullOrWhiteSpace(environmentId)
-            ? "main"
+            ? EnvironmentService.MainId
             : environmentId;
         _activeDatabaseRoot = string.IsNullOrWhiteSpace(databaseRoot)
             ? "https://files.modsync.example/downloads/FikaSPT4_DB/"
@@ -63,7 +63,7 @@ public static class AppPaths
     public static void ClearActiveEnvironment()
     {
         _activeInstallRoot = "";
-        _activeEnvironmentId = "main";
+        _activeEnvironmentId = EnvironmentService.MainId;
         _activeDatabaseRoot = "https://files.modsync.example/downloads/FikaSPT4_DB/";
     }
 
@@ -84,8 +84,7 @@ public static class AppPaths
     {
         get
         {
-            var directory = AppDataDirectory;
-            return Path.Combine(directory, $"mod_sync_cache_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
+            return Path.Combine(AppDataDirectory, $"mod_sync_cache_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
         }
     }
 
@@ -93,8 +92,7 @@ public static class AppPaths
     {
         get
         {
-            var directory = AppDataDirectory;
-            return Path.Combine(directory, $"mod_sync_watcher_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
+            return Path.Combine(AppDataDirectory, $"mod_sync_watcher_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
         }
     }
 
@@ -111,7 +109,7 @@ public static class AppPaths
     /// file names, e.g. "dev/test 2" gives "dev_test_2".
     /// </summary>
     private static string SafeEnvironmentId
-        => new((_activeEnvironmentId ?? "main")
+        => new((_activeEnvironmentId ?? EnvironmentService.MainId)
             .Select(c => char.IsLetterOrDigit(c) || c is '-' or '_' ? c : '_')
             .ToArray());
 

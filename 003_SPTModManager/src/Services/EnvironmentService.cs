@@ -390,7 +390,7 @@ public sealed class EnvironmentService
         try
         {
             var marker = JsonSerializer.Deserialize<EnvironmentMarker>(File.ReadAllText(markerPath), JsonOptions);
-            if (marker == null || marker.Schema != 1 || !string.Equals(marker.ProgramId, "EVRIVO", StringComparison.OrdinalIgnoreCase)) return true;
+            if (marker == null || marker.Schema != 1 || !string.Equals(marker.ProgramId, AppIdentity.ProgramId, StringComparison.OrdinalIgnoreCase)) return true;
             var requested = Id(requestedKind);
             if (string.Equals(marker.EnvironmentId, requested, StringComparison.OrdinalIgnoreCase)) return true;
             if (!SptInstallationValidator.SamePath(marker.InstallPath, root)) return true;
@@ -411,7 +411,7 @@ public sealed class EnvironmentService
             var marker = JsonSerializer.Deserialize<EnvironmentMarker>(File.ReadAllText(markerPath), JsonOptions);
             if (marker == null
                 || marker.Schema != 1
-                || !string.Equals(marker.ProgramId, "EVRIVO", StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(marker.ProgramId, AppIdentity.ProgramId, StringComparison.OrdinalIgnoreCase)
                 || !string.Equals(marker.EnvironmentId, Id(kind), StringComparison.OrdinalIgnoreCase)
                 || !SptInstallationValidator.SamePath(marker.InstallPath, fullRoot))
             {
@@ -454,7 +454,7 @@ public sealed class EnvironmentService
             try { marker = File.Exists(path) ? JsonSerializer.Deserialize<EnvironmentMarker>(File.ReadAllText(path), JsonOptions) ?? new EnvironmentMarker() : new EnvironmentMarker(); }
             catch { marker = new EnvironmentMarker(); }
             marker.Schema = 1;
-            marker.ProgramId = "EVRIVO";
+            marker.ProgramId = AppIdentity.ProgramId;
             marker.EnvironmentId = Id(kind);
             marker.InstallPath = SptInstallationValidator.Normalize(root);
             marker.WrittenAtUtc = DateTimeOffset.UtcNow;

@@ -30,7 +30,7 @@ public static class ExecutableNameNormalizationService
         {
             return false;
         }
-        if (string.Equals(Path.GetFileName(current), "SPT Mod Manager.exe", StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(Path.GetFileName(current), AppIdentity.CanonicalFileName, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
@@ -38,7 +38,7 @@ public static class ExecutableNameNormalizationService
         try
         {
             var directory = Path.GetDirectoryName(current) ?? throw new InvalidOperationException("The executable directory could not be determined.");
-            var canonical = Path.Combine(directory, "SPT Mod Manager.exe");
+            var canonical = Path.Combine(directory, AppIdentity.CanonicalFileName);
             var currentHash = SelfUpdateService.Sha256File(current);
             var overwriteForwardedCopy = false;
             // A canonical file with the same hash is treated as this build and overwritten without
@@ -48,7 +48,7 @@ public static class ExecutableNameNormalizationService
                 var installedInfo = FileVersionInfo.GetVersionInfo(canonical);
                 // A differing canonical file whose product name is not SPT Mod Manager is never
                 // replaced, and the process exits.
-                if (!string.Equals(installedInfo.ProductName?.Trim(), "SPT Mod Manager", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(installedInfo.ProductName?.Trim(), AppIdentity.ProductName, StringComparison.OrdinalIgnoreCase))
                 {
                     MessageBoxW(
                         IntPtr.Zero,

@@ -268,14 +268,14 @@ public static class FikaServerRuntimeService
         policy = ServerPostUpdatePolicies.Normalize(policy);
         switch (policy)
         {
-            case "always-start":
+            case ServerPostUpdatePolicies.AlwaysStart:
                 Emit(log, "▶️ Server post-update policy: Always start server.");
                 await StartStackAsync(log, ct);
                 break;
-            case "leave-stopped" when serverWasTakenOfflineForOperation:
+            case ServerPostUpdatePolicies.LeaveStopped when serverWasTakenOfflineForOperation:
                 Emit(log, "⏹️ Server post-update policy: Leave server stopped after file changes.");
                 break;
-            case "leave-stopped":
+            case ServerPostUpdatePolicies.LeaveStopped:
                 Emit(log, "ℹ️ Server post-update policy: Leave stopped; EVRIVO did not stop a running server for this operation, so current state is unchanged.");
                 break;
             default:

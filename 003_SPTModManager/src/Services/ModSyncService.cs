@@ -353,9 +353,9 @@ namespace SPTModManager.Services;
                     ct.ThrowIfCancellationRequested();
                     _pause.Wait(ct);
                     var f = visitEntries[i];
-                    var nf = Normalize(f.Name);
+                    var normalizedName = Normalize(f.Name);
                     // Excluded listing-fallback entries are skipped before any progress or count.
-                    if (IsUnderAny(nf, excludePrefixes)) continue;
+                    if (IsUnderAny(normalizedName, excludePrefixes)) continue;
                     // SafeLocalPath rejects names that resolve outside the install root, such as
                     // ones using "..". Those count as failures, so the cache is not saved for this
                     // run.
@@ -374,7 +374,7 @@ namespace SPTModManager.Services;
                     if (f.IsIncludeFallback)
                     {
                         var serverMeta = f.IncludeRemoteMetadata;
-                        newIncludeCache.TryGetValue(nf, out var cachedInclude);
+                        newIncludeCache.TryGetValue(normalizedName, out var cachedInclude);
                         // Staging is skipped only when the cached record, local size and mtime,
                         // and remote metadata all agree. The remote metadata must also include an
                         // ETag or Last-Modified value.
@@ -406,7 +406,7 @@ namespace SPTModManager.Services;
                         if (string.Equals(existingHash, stagedHash, StringComparison.OrdinalIgnoreCase))
                         {
                             File.Delete(staged);
-                            newIncludeCache[nf] = MakeIncludeCache(f, serverMeta, local);
+                            newIncludeCache[normalizedName] = MakeIncludeCache(f, serverMeta, local);
                             stats.UpToDate++;
                             FileProgress?.Invoke(1);
                             continue;
@@ -422,42 +422,42 @@ namespace SPTModManager.Services;
                         Directory.CreateDirectory(Path.GetDirectoryName(local)!);
                         File.Move(staged, local, overwrite: true);
                         changed.Add(CleanRel(f.Name));
-                        newIncludeCache[nf] = MakeIncludeCache(f, serverMeta, local);
+                        newIncludeCache[normalizedName] = MakeIncludeCache(f, serverMeta, local);
                         stats.Downloaded++;
                         EmitLog("✅ Updated DB include: " + f.Name);
                         FileProgress?.Invoke(1);
                         continue;
                     }
 
-                    cacheRemote.TryGetValue(nf, out var rce);
-                    localMetadata.TryGetValue(nf, out var cachedLocal);
+                    cacheRemote.TryGetValue(normalizedName, out var cachedRemote);
+                    localMetadata.TryGetValue(normalizedName, out var cachedLocal);
                     // A missing previous remote entry counts as changed. Files new to the cache
                     // are then always checked by hash.
-                    var remoteChanged = rce == null || !string.Equals(rce.Hash, f.Hash, StringComparison.OrdinalIgnoreCase);
+                    var remoteChanged = cachedRemote == null || !string.Equals(cachedRemote.Hash, f.Hash, StringComparison.OrdinalIgnoreCase);
                     // An empty manifest hash always forces a check. The check cannot confirm it,
                     // so a download follows every run.
                     var needsCheck = forceReverify || string.IsNullOrWhiteSpace(f.Hash) || remoteChanged || !MetadataMatches(local, cachedLocal);
-                    var handledWithoutDownload = false;
+                    var confirmed = false;
                     if (!needsCheck)
-                    { stats.UpToDate++; handledWithoutDownload = true; FileProgress?.Invoke(1); }
+                    { stats.UpToDate++; confirmed = true; FileProgress?.Invoke(1); }
                     else
                     {
                         stats.Scanned++;
                         if (!string.IsNullOrWhiteSpace(f.Hash) && File.Exists(local) && string.Equals(await HashService.Sha1Async(local, ct), f.Hash, StringComparison.OrdinalIgnoreCase))
-                        { stats.UpToDate++; handledWithoutDownload = true; FileProgress?.Invoke(1); }
+                        { stats.UpToDate++; confirmed = true; FileProgress?.Invoke(1); }
                         else
                         {
                             if (simulation) { EmitLog("📦 (dry-run) Would download/update: " + f.Name); stats.WouldDownload++; FileProgress?.Invoke(1); continue; }
                             if (!await PrepareServerInstallAsync())
                                 return;
                             EmitStatus("Updating: " + f.Name);
-                            if (await DownloadFileVerifiedAsync(f, local, changed, ct)) { stats.Downloaded++; handledWithoutDownload = true; } else { failed++; EmitLog("❌ Failed to update: " + f.Name); }
+                            if (await DownloadFileVerifiedAsync(f, local, changed, ct)) { stats.Downloaded++; confirmed = true; } else { failed++; EmitLog("❌ Failed to update: " + f.Name); }
                         }
                     }
                     // Metadata is recorded only for files confirmed against a non-empty hash.
                     // Unhashed or failed files have no record, so the next run checks them again.
-                    if (handledWithoutDownload && !string.IsNullOrWhiteSpace(f.Hash) && File.Exists(local))
-                        newLocal[nf] = Metadata(local);
+                    if (confirmed && !string.IsNullOrWhiteSpace(f.Hash) && File.Exists(local))
+                        newLocal[normalizedName] = Metadata(local);
                 }
 
                 WriteChangelog(changed);
@@ -516,8 +516,8 @@ namespace SPTModManager.Services;
                             // The Starting marker is set only when the policy will actually start
                             // services. That means always-start, or restore-previous when
                             // something was running before the run.
-                            if (serverTakenOffline && (policy == "always-start" ||
-                                (policy == "restore-previous" && originalServerState.AnyRunning)))
+                            if (serverTakenOffline && (policy == ServerPostUpdatePolicies.AlwaysStart ||
+                                (policy == ServerPostUpdatePolicies.RestorePrevious && originalServerState.AnyRunning)))
                                 RuntimeStatusService.SetOperation(runtimeEnvironmentId, RuntimeOperationKind.Starting);
                             await FikaServerRuntimeService.ApplyPostOperationPolicyAsync(policy, originalServerState,
                                 serverTakenOffline, EmitLog, CancellationToken.None);
@@ -699,8 +699,8 @@ namespace SPTModManager.Services;
                 if (decoded.EndsWith('/')) folders.Add(decoded);
                 else files.Add(decoded);
             }
-            folders.Sort(NaturalCompare);
-            files.Sort(NaturalCompare);
+            folders.Sort(CompareIgnoreCase);
+            files.Sort(CompareIgnoreCase);
             return (folders, files);
         }
 
@@ -811,8 +811,7 @@ namespace SPTModManager.Services;
                 catch(Exception ex)
                 {
                     try { File.Delete(temp); } catch {}
-                    var source = item.Url;
-                    EmitLog($"⚠️ Download error for {item.Name} (attempt {attempt}/{MaxRetries}) from {source}: {ex.Message}");
+                    EmitLog($"⚠️ Download error for {item.Name} (attempt {attempt}/{MaxRetries}) from {item.Url}: {ex.Message}");
                     if(attempt < MaxRetries) await Task.Delay(2000, ct);
                 }
             }
@@ -880,9 +879,9 @@ namespace SPTModManager.Services;
                 // StartsWith here is culture-sensitive and case-sensitive. Keys are lower-cased,
                 // which keeps that consistent with deletedFolders.
                 if(wanted.Contains(key) || Protected(key) || deletedFolders.Any(key.StartsWith)) continue;
-                var legacyPath = SafeLocalPath(previous.Value.Name.Length > 0 ? previous.Value.Name : previous.Key);
-                if(legacyPath is not null && File.Exists(legacyPath) && candidatePaths.Add(Path.GetFullPath(legacyPath)))
-                    candidates.Add(new("stale manifest file", legacyPath, key));
+                var stalePath = SafeLocalPath(previous.Value.Name.Length > 0 ? previous.Value.Name : previous.Key);
+                if(stalePath is not null && File.Exists(stalePath) && candidatePaths.Add(Path.GetFullPath(stalePath)))
+                    candidates.Add(new("stale manifest file", stalePath, key));
             }
             return candidates;
         }
@@ -963,8 +962,8 @@ namespace SPTModManager.Services;
         /// Ticks are 100 ns, so multiplying the ticks since the Unix epoch by 100 gives nanoseconds.
         /// For example, 5 ticks gives 500 ns.
         /// </summary>
-        private static LocalFileMetadata Metadata(string path){var i=new FileInfo(path);return new LocalFileMetadata{Size=i.Length,MtimeNs=(i.LastWriteTimeUtc-DateTime.UnixEpoch).Ticks*100L};}
-        private static bool MetadataMatches(string path, LocalFileMetadata? cached){if(cached==null||!File.Exists(path))return false;var i=Metadata(path);return i.Size==cached.Size&&i.MtimeNs==cached.MtimeNs;}
+        private static LocalFileMetadata Metadata(string path){var info=new FileInfo(path);return new LocalFileMetadata{Size=info.Length,MtimeNs=(info.LastWriteTimeUtc-DateTime.UnixEpoch).Ticks*100L};}
+        private static bool MetadataMatches(string path, LocalFileMetadata? cached){if(cached==null||!File.Exists(path))return false;var current=Metadata(path);return current.Size==cached.Size&&current.MtimeNs==cached.MtimeNs;}
         private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
         private static string? SafeLocalPath(string rel)
         {
@@ -995,6 +994,6 @@ namespace SPTModManager.Services;
             // becomes "a%20b/c". A trailing slash is kept only for folders.
             return DatabaseRoot + string.Join('/', clean.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.EscapeDataString)) + (isFolder && clean.Length > 0 ? "/" : "");
         }
-        private static int NaturalCompare(string a,string b)=>string.Compare(a,b,StringComparison.OrdinalIgnoreCase);
+        private static int CompareIgnoreCase(string a,string b)=>string.Compare(a,b,StringComparison.OrdinalIgnoreCase);
         private void WriteChangelog(List<string> changed){if(changed.Count==0)return;try{using var w=File.AppendText(AppPaths.ChangelogFile);w.WriteLine($"\n[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Changed files:");foreach(var c in changed)w.WriteLine("  "+c);}catch{}}
         private void EmitLog(string s){Log?.Invoke(s);AppLog.Write(s);} private void EmitStatus(string s){Status?.Invoke(s);}    }

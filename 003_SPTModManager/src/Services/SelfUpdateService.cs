@@ -14,9 +14,9 @@ namespace SPTModManager.Services;
 /// </summary>
 public sealed class SelfUpdateService
 {
-    public const string ProductName = "SPT Mod Manager";
-    public const string ProgramId = "EVRIVO";
-    public const string CanonicalFileName = "SPT Mod Manager.exe";
+    public const string ProductName = AppIdentity.ProductName;
+    public const string ProgramId = AppIdentity.ProgramId;
+    public const string CanonicalFileName = AppIdentity.CanonicalFileName;
     private const string BaseUrl = "https://files.updates.example/downloads/ProgramVersionsDB/EVRIVO/";
     /// <summary>
     /// Redirects are not followed, so every feed and asset request stays on the base URL.
@@ -171,8 +171,7 @@ public sealed class SelfUpdateService
                 throw new InvalidDataException($"Downloaded update ProductName is '{info.ProductName}', expected '{ProductName}'.");
             var actualVersion = info.ProductVersion?.Trim() ?? "";
             // Beta resources may append source metadata such as 0.9.1-beta.1+sha.xxxxxxx.
-            var numericPrefixMatches = actualVersion.StartsWith(expectedVersion, StringComparison.OrdinalIgnoreCase);
-            if (!numericPrefixMatches)
+            if (!actualVersion.StartsWith(expectedVersion, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException($"Downloaded update ProductVersion is '{actualVersion}', expected '{expectedVersion}'.");
         }
         catch (InvalidDataException) { throw; }
@@ -224,10 +223,10 @@ public sealed class SelfUpdateService
         {
             "--mode", mode,
             "--wait-pid", Environment.ProcessId.ToString(),
-            "--source", Q(source), "--target", Q(target), "--restart", Q(restart),
+            "--source", Quote(source), "--target", Quote(target), "--restart", Quote(restart),
             "--sha256", expectedSha256,
             "--replace-existing", replaceExisting ? "true" : "false",
-            "--log", Q(AppPaths.UpdateLogFile)
+            "--log", Quote(AppPaths.UpdateLogFile)
         });
         // UseShellExecute lets Windows start the helper separately from this process, which is
         // about to exit.
@@ -329,7 +328,7 @@ public sealed class SelfUpdateService
     /// <summary>
     /// Quotes a path for the helper's command line and escapes any embedded double quotes.
     /// </summary>
-    private static string Q(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
+    private static string Quote(string value) => "\"" + value.Replace("\"", "\\\"") + "\"";
 }
 
 /// <summary>

@@ -265,17 +265,17 @@ public sealed class SptLauncherService
     public LauncherMetrics Metrics()
     {
         var info = CurrentLogin?.ProfileInfo ?? new Dictionary<string, object?>();
-        long N(params string[] keys) => long.TryParse(GetString(info, keys), out var v) ? v : 0L;
-        var exp = N("currexp", "experience", "Experience");
-        var prev = N("prevexp", "previousLevelExperience");
-        var next = N("nextlvl", "nextLevelExperience");
+        long ReadLong(params string[] keys) => long.TryParse(GetString(info, keys), out var v) ? v : 0L;
+        var exp = ReadLong("currexp", "experience", "Experience");
+        var prev = ReadLong("prevexp", "previousLevelExperience");
+        var next = ReadLong("nextlvl", "nextLevelExperience");
         if (next == 0) next = exp;
         return new LauncherMetrics
         {
             Username = GetString(info, "username") ?? CurrentLogin?.Username ?? "",
             Nickname = GetString(info, "nickname", "Nickname", "username") ?? CurrentLogin?.Username ?? "",
             Side = (GetString(info, "side", "Side") ?? "").ToUpperInvariant(),
-            Level = (int)N("currlvl", "level", "Level"),
+            Level = (int)ReadLong("currlvl", "level", "Level"),
             CurrentExp = exp,
             PreviousExp = prev,
             NextExp = next
@@ -289,9 +289,9 @@ public sealed class SptLauncherService
         var executable = Path.Combine(gamePath, "EscapeFromTarkov.exe");
         if (!File.Exists(executable)) throw new FileNotFoundException("EscapeFromTarkov.exe was not found.", executable);
         if (!Directory.Exists(Path.Combine(gamePath, "BepInEx"))) throw new InvalidOperationException("The selected folder does not appear to be an SPT installation:\n" + gamePath);
-        var version = "{'BackendUrl':'" + BackendUrl + "','MatchingVersion':'live','Version':'live'}";
+        var config = "{'BackendUrl':'" + BackendUrl + "','MatchingVersion':'live','Version':'live'}";
         var token = ValidateSession(login.AccountId);
-        var args = $"-force-gfx-jobs native -token={token} -config=\"{version}\"";
+        var args = $"-force-gfx-jobs native -token={token} -config=\"{config}\"";
         AppLog.Write("Starting SPT game for selected profile.");
         return Process.Start(new ProcessStartInfo(executable, args)
         {
@@ -401,8 +401,7 @@ public sealed class SptLauncherService
             var raw = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(payload, new JsonSerializerOptions { PropertyNamingPolicy = null }));
             using var ms = new MemoryStream();
             using (var z = new ZLibStream(ms, CompressionLevel.SmallestSize, true)) z.Write(raw);
-            var body = ms.ToArray();
-            request.Content = new ByteArrayContent(body);
+            request.Content = new ByteArrayContent(ms.ToArray());
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             request.Content.Headers.ContentEncoding.Add("deflate");
         }

@@ -131,18 +131,18 @@ public sealed class SptUpdateService
     public async Task ServerAutoUpdateOnceAsync()
     {
         if (!AppPaths.IsServerMode || IsBusy) return;
-        var latest = await RefreshAsync();
-        if (latest is null || VersionsMatch(LocalVersion, latest.LatestVersion)) return;
+        var manifest = await RefreshAsync();
+        if (manifest is null || VersionsMatch(LocalVersion, manifest.LatestVersion)) return;
         var state = FikaServerRuntimeService.GetState(true);
         if (state.SptServerRunning && state.ConnectedPlayers.Count > 0)
         {
-            StatusChanged?.Invoke($"SPT {latest.LatestVersion} is available; waiting until no players are connected.");
+            StatusChanged?.Invoke($"SPT {manifest.LatestVersion} is available; waiting until no players are connected.");
             return;
         }
 
         try
         {
-            await UpdateToVersionAsync(latest.LatestVersion);
+            await UpdateToVersionAsync(manifest.LatestVersion);
         }
         catch (Exception ex)
         {
