@@ -231,11 +231,11 @@ public sealed partial class MainWindow
         catch (OperationCanceledException)
         {
             _batchClientUpdateActive = false;
-            foreach (var id in registeredKinds.AsEnumerable().Reverse())
+            foreach (var kind in registeredKinds.AsEnumerable().Reverse())
             {
                 // A failed disconnect is swallowed so the remaining rollback steps and the
                 // settings restore still run.
-                try { _environments.DisconnectClientEnvironment(id, out _); } catch { }
+                try { _environments.DisconnectClientEnvironment(kind, out _); } catch { }
             }
             _settings.Settings.ManagerMode = previousManagerMode;
             _settings.Settings.RaidSeasonEnabled = previousRaidSeasonEnabled;
@@ -248,9 +248,9 @@ public sealed partial class MainWindow
         catch (Exception ex)
         {
             _batchClientUpdateActive = false;
-            foreach (var id in registeredKinds.AsEnumerable().Reverse())
+            foreach (var kind in registeredKinds.AsEnumerable().Reverse())
             {
-                try { _environments.DisconnectClientEnvironment(id, out _); } catch { }
+                try { _environments.DisconnectClientEnvironment(kind, out _); } catch { }
             }
             _settings.Settings.ManagerMode = previousManagerMode;
             _settings.Settings.RaidSeasonEnabled = previousRaidSeasonEnabled;

@@ -27,15 +27,15 @@ namespace SPTModManager
         private void ConfigureModeUi()
         {
             var detection = FikaInstallationRoleService.Current;
-            var client = AppPaths.IsServerMode;
+            var serverMode = AppPaths.IsServerMode;
 
             // Server manager shows "Server" once the installation is in server mode, and "Server
             // Setup" until then; the client manager always shows "Client".
-            ModeBadgeText.Text = IsServerManager ? client ? "Server" : "Server Setup" : "Client";
+            ModeBadgeText.Text = IsServerManager ? serverMode ? "Server" : "Server Setup" : "Client";
             AutoStartModUpdateCheck.Content = IsServerManager ? "Update Server Mods When EVRIVO Starts" : "Update Mods When EVRIVO Starts";
             UpdateBothClientsCheck.Visibility = IsServerManager ? Visibility.Collapsed : Visibility.Visible;
             UpdateBothClientsDescription.Visibility = IsServerManager ? Visibility.Collapsed : Visibility.Visible;
-            ModeSummaryText.Text = IsServerManager && !client
+            ModeSummaryText.Text = IsServerManager && !serverMode
                 ? _environments.ActiveDisplayName + " • Fika headless profile verification required before server mod synchronization."
                 : _modSync.ModeMessage;
 
@@ -43,14 +43,14 @@ namespace SPTModManager
             // The candidate panel only appears for a server manager that is not yet in server mode
             // and has detected a headless install; verification also needs the core to be
             // detected.
-            bool showCandidatePanel = IsServerManager && !client && detection.HeadlessDetected;
+            bool showCandidatePanel = IsServerManager && !serverMode && detection.HeadlessDetected;
             FikaHeadlessCandidatePanel.Visibility = showCandidatePanel ? Visibility.Visible : Visibility.Collapsed;
             FikaHeadlessCandidateMessageText.Text = detection.Message;
             VerifyFikaServerButton.IsEnabled = showCandidatePanel && detection.CoreDetected;
 
-            ServerTabs.Visibility = client ? Visibility.Visible : Visibility.Collapsed;
-            ServerTabsRow.Height = client ? new GridLength(38) : new GridLength(0);
-            if (client)
+            ServerTabs.Visibility = serverMode ? Visibility.Visible : Visibility.Collapsed;
+            ServerTabsRow.Height = serverMode ? new GridLength(38) : new GridLength(0);
+            if (serverMode)
             {
                 DashboardTabButton.Background = AccentBrush();
             }
@@ -126,9 +126,9 @@ namespace SPTModManager
                 return;
 
             var policy = ServerPostUpdatePolicies.Normalize(_settings.Settings.CurrentEnvironment.ServerPostUpdatePolicy);
-            ServerRestorePreviousRadio.IsChecked = policy == "restore-previous";
-            ServerAlwaysStartRadio.IsChecked = policy == "always-start";
-            ServerLeaveStoppedRadio.IsChecked = policy == "leave-stopped";
+            ServerRestorePreviousRadio.IsChecked = policy == ServerPostUpdatePolicies.RestorePrevious;
+            ServerAlwaysStartRadio.IsChecked = policy == ServerPostUpdatePolicies.AlwaysStart;
+            ServerLeaveStoppedRadio.IsChecked = policy == ServerPostUpdatePolicies.LeaveStopped;
             ServerPostUpdateTargetText.Text = "Policy for " + _environments.ActiveDisplayName +
                 ". This setting is stored separately for each managed Fika server environment.";
         }

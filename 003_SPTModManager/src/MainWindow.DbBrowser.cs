@@ -58,7 +58,7 @@ public sealed partial class MainWindow : Window
     private async Task ShowWhatsNewAsync(bool acknowledge)
     {
         var formattedReleaseNotes = FormatReleaseNotesForDisplay(SelfUpdateService.ReadCurrentReleaseNotes());
-        var textBlock = new TextBlock
+        var notesText = new TextBlock
         {
             Text = formattedReleaseNotes,
             TextWrapping = TextWrapping.Wrap,
@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
             Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["PrimaryTextBrush"]
         };
 
-        var version = new TextBlock
+        var versionText = new TextBlock
         {
             VerticalAlignment = VerticalAlignment.Center,
             Text = $"SPT Mod Manager v{SelfUpdateService.CurrentVersion}",
@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
             Foreground = (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources["PrimaryTextBrush"]
         };
 
-        var dlg = new ContentDialog
+        var dialog = new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             Title = "What's New",
@@ -96,15 +96,15 @@ public sealed partial class MainWindow : Window
                     CornerRadius = new CornerRadius(4),
                     Children =
                     {
-                        version,
-                        textBlock
+                        versionText,
+                        notesText
                     }
                 }
             }
         };
 
-        ApplyDialogFramelessTheme(dlg);
-        await ShowDialogAsync(dlg);
+        ApplyDialogFramelessTheme(dialog);
+        await ShowDialogAsync(dialog);
 
         // Opening the notes manually from the button does not record them as acknowledged.
         if (!acknowledge)
@@ -322,7 +322,7 @@ public sealed partial class MainWindow : Window
 
         if (selections.Count == 0) return;
 
-        var includes = ActiveDbRules();
+        var rules = ActiveDbRules();
         string? scrollTarget = null;
         var addedCount = 0;
 
@@ -345,10 +345,10 @@ public sealed partial class MainWindow : Window
 
             // Duplicates are detected ignoring case and trailing slash; an existing rule is reused
             // as the scroll target instead of adding a second copy.
-            var backing = includes.FirstOrDefault(x => x.TrimEnd('/').Equals(rel.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            var backing = rules.FirstOrDefault(x => x.TrimEnd('/').Equals(rel.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
             if (backing == null)
             {
-                includes.Add(rel);
+                rules.Add(rel);
                 var insertIdx = 0;
                 // Linear scan for the first item that sorts after rel keeps _dbRuleItems in the
                 // same case-insensitive order as RefreshDbRuleList.

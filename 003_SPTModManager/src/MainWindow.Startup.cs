@@ -380,7 +380,7 @@ public sealed partial class MainWindow : Window
         {
             _settings.Settings.ManagerMode = "server";
             _settings.Settings.RaidSeasonEnabled = false;
-            _settings.Settings.ActiveEnvironment = "main";
+            _settings.Settings.ActiveEnvironment = EnvironmentService.MainId;
         }
         else
         {

@@ -597,8 +597,8 @@ public sealed partial class MainWindow : Window
         // not save or log.
         if (_loadingSettingsUi || !IsServerManager) return;
         _settings.Settings.CurrentEnvironment.ServerPostUpdatePolicy = ServerAlwaysStartRadio.IsChecked == true
-            ? "always-start"
-            : ServerLeaveStoppedRadio.IsChecked == true ? "leave-stopped" : "restore-previous";
+            ? ServerPostUpdatePolicies.AlwaysStart
+            : ServerLeaveStoppedRadio.IsChecked == true ? ServerPostUpdatePolicies.LeaveStopped : ServerPostUpdatePolicies.RestorePrevious;
         _settings.Save();
         AppendLog(_environments.ActiveDisplayName + " server post-update policy set to " + _settings.Settings.CurrentEnvironment.ServerPostUpdatePolicy + ".");
         RefreshPostUpdateSettingsUi();

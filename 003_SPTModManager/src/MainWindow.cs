@@ -232,8 +232,8 @@ namespace SPTModManager
             }
 
             headlessText.Visibility = Visibility.Visible;
-            string serverState = runtime?.Server ?? "unknown";
-            string headlessState = runtime?.Headless ?? "unknown";
+            string serverState = runtime?.Server ?? RuntimeDisplayStates.Unknown;
+            string headlessState = runtime?.Headless ?? RuntimeDisplayStates.Unknown;
             serverText.Text = FormatRuntimeState("Server", serverState);
             headlessText.Text = FormatRuntimeState("Headless", headlessState);
         }
@@ -246,12 +246,12 @@ namespace SPTModManager
         {
             return state switch
             {
-                "online" => $"✅ {label} : Online",
-                "starting" => $"⏳ {label} : Starting Up",
-                "restarting" => $"🔄 {label} : Restarting",
-                "stopping" => $"🛑 {label} : Stopping",
-                "installing-mods" => $"📦 {label} : Installing Mods",
-                "offline" => $"⛔ {label} : Offline",
+                RuntimeDisplayStates.Online => $"✅ {label} : Online",
+                RuntimeDisplayStates.Starting => $"⏳ {label} : Starting Up",
+                RuntimeDisplayStates.Restarting => $"🔄 {label} : Restarting",
+                RuntimeDisplayStates.Stopping => $"🛑 {label} : Stopping",
+                RuntimeDisplayStates.InstallingMods => $"📦 {label} : Installing Mods",
+                RuntimeDisplayStates.Offline => $"⛔ {label} : Offline",
                 _ => $"❓ {label} : Unknown"
             };
         }

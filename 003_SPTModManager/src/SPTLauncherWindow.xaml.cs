@@ -187,9 +187,9 @@ public sealed partial class SPTLauncherWindow : Window
                 // to show the new values.
                 if (routing.Changed) LoadSettingsControls();
             }
-            var launcher = (await _launcher.ConnectAsync()).Item1;
-            var bg = await _launcher.DownloadBackgroundAsync(launcher);
-            if (bg != null && bg.Length > 0) await SetBackgroundAsync(bg);
+            var connectResult = (await _launcher.ConnectAsync()).Result;
+            var background = await _launcher.DownloadBackgroundAsync(connectResult);
+            if (background != null && background.Length > 0) await SetBackgroundAsync(background);
             // A failed auto-login is not an error; it only leads to the name prompt.
             if (!await _launcher.TryAutoLoginAsync())
             {
