@@ -81,20 +81,9 @@ public static class AppPaths
     /// switching either never reuses the other's state.
     /// </summary>
     public static string ModSyncCacheFile
-    {
-        get
-        {
-            return Path.Combine(AppDataDirectory, $"mod_sync_cache_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
-        }
-    }
-
+        => Path.Combine(AppDataDirectory, $"mod_sync_cache_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
     public static string ModWatcherStateFile
-    {
-        get
-        {
-            return Path.Combine(AppDataDirectory, $"mod_sync_watcher_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
-        }
-    }
+        => Path.Combine(AppDataDirectory, $"mod_sync_watcher_{SafeEnvironmentId}_{(IsServerMode ? "server" : "client")}.json");
 
     public static string SptRoot => Path.Combine(InstallRoot, "SPT");
     public static string SptServerExecutable => Path.Combine(SptRoot, "SPT.Server.exe");
